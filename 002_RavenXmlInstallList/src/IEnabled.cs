@@ -1,0 +1,12 @@
+namespace Raven.XmlInstallList {
+  
+  public interface IEnabled
+  {
+    bool Enabled
+    {
+      get;
+      set;
+    }
+  }
+
+}

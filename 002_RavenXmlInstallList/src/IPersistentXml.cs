@@ -1,0 +1,11 @@
+using System.Xml;
+
+namespace Raven.XmlInstallList {
+
+  public interface IPersistentXml
+  {
+    bool Load(XmlReader reader);
+    void Save(XmlWriter writer);
+  }
+
+}

@@ -1,0 +1,37 @@
+using System;
+
+
+namespace Raven.Com {
+  public class ComPortException : ApplicationException {
+
+#region Constructors :
+
+    public ComPortException() {
+    }
+
+    public ComPortException( string message ) : base( message ) {
+    }
+
+    public ComPortException( string message, Exception innerException ) : base( message, innerException ) {
+    }
+
+#endregion
+
+
+
+
+#region Static Methods :
+
+    public static bool HasComPortExcetion( Exception exception ) {
+      while( exception != null ) {
+        if( exception is ComPortException ) {
+          return true;
+        }
+        exception = exception.InnerException;
+      }
+      return false;
+    }
+
+#endregion
+  }
+}
