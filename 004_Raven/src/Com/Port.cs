@@ -35,8 +35,8 @@ namespace Raven.Com {
       if( !ValidateName( name ) ) {
         throw new ArgumentException( "The name parameter requires a valid COM port name." );
       }
-      IntPtr hand = Win32.CreateFile( name, Win32.GENERIC_READ | Win32.GENERIC_WRITE, 0 , IntPtr.Zero, Win32.OPEN_EXISTING,
-        Win32.FILE_ATTRIBUTE_NORMAL, IntPtr.Zero );
+      IntPtr hand = Win32.CreateFile( name, Win32.Access.Read | Win32.Access.Write, 0 , IntPtr.Zero, Win32.Mode.OpenExisting,
+        Win32.Mode.Normal, IntPtr.Zero );
       if( hand != Win32.InvalidHandle ) {
         Win32.CloseHandle( hand );
         return true;
@@ -94,8 +94,8 @@ namespace Raven.Com {
       Win32.ComTimeouts timeouts;
 
       lock( this ) {
-        handle = Win32.CreateFile( name, Win32.GENERIC_READ | Win32.GENERIC_WRITE, 0 , IntPtr.Zero, Win32.OPEN_EXISTING,
-          Win32.FILE_ATTRIBUTE_NORMAL, IntPtr.Zero );
+        handle = Win32.CreateFile( name, Win32.Access.Read | Win32.Access.Write, 0 , IntPtr.Zero, Win32.Mode.OpenExisting,
+          Win32.Mode.Normal, IntPtr.Zero );
         if( handle == Win32.InvalidHandle ) {
           throw new ComPortException( String.Format( "Could not open COM port, error#={0}.", Win32.GetLastError() ) );
         }
@@ -107,9 +107,9 @@ namespace Raven.Com {
           if( Win32.GetCommState( handle, ref dcb ) ) {
             dcb.Baud     = ( int ) baud;             // Force use of passed baud.
             dcb.IsBinary = true;
-            dcb.DtrType  = Win32.DtrControlDisable;
+            dcb.DtrType  = Win32.Dtr.Disable;
             dcb.UseXoff  = true;                     // Use Xon/Xoff to flow control.
-            dcb.RtsType  = Win32.RtsControlDisable;  // Force use of Xon flow control.
+            dcb.RtsType  = Win32.Rts.Disable;  // Force use of Xon flow control.
             dcb.ByteSize = dataBits;
             dcb.Parity   = ( byte ) parity;
             dcb.StopBits = ( byte ) stopBits;

@@ -146,7 +146,7 @@ namespace Raven.RPR410Loader.Engine {
             break;
 
           case Command.Version      :
-            if( detection.FindFileVersions() ) {
+            if( !detection.FindFileVersions() ) {
               errorState = 14;
               return false;
             }

@@ -132,5 +132,14 @@ namespace Raven.RPR410Loader.Engine {
     }
 
 #endregion
+
+
+
+
+#region Private Variables :
+
+    private Core core;
+
+#endregion
   }
 }
