@@ -20,6 +20,8 @@ typedef intptr_t HANDLE;
 #define MAXDWORD 0xffffffffu
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_INVALID_PARAMETER 87
+#define PURGE_TXCLEAR 0x4
+#define PURGE_RXCLEAR 0x8
 #define MAX_HANDLES 1024
 
 /* Windows' DCB: the flags word holds fBinary in bit 0. */
@@ -216,4 +218,21 @@ BOOL WriteFile(HANDLE handle, const uint8_t *buffer, DWORD count, DWORD *written
 int GetLastError(void)
 {
 	return last_error;
+}
+
+/* The tty keeps its own queues. */
+BOOL SetupComm(HANDLE handle, DWORD inQueue, DWORD outQueue)
+{
+	return valid(handle) ? 1 : fail(ERROR_INVALID_HANDLE);
+}
+
+BOOL PurgeComm(HANDLE handle, DWORD flags)
+{
+	if (!valid(handle))
+		return fail(ERROR_INVALID_HANDLE);
+	if (flags & PURGE_TXCLEAR)
+		tcflush(handle, TCOFLUSH);
+	if (flags & PURGE_RXCLEAR)
+		tcflush(handle, TCIFLUSH);
+	return 1;
 }

@@ -5,11 +5,12 @@
  * tty runs at its own baud rate. It writes one line to standard output for each command that it
  * takes and what it did.
  *
- *   receiver [-n serial] [-m model] [-e engine] [-w firmware] [-f file=version]... [-o] port baud
+ *   receiver [-n serial] [-m model] [-e engine] [-w firmware] [-f file=version]... [-o]
+ *            [-a appbase] port baud
  *
  * -e names the engine that $PSLIQ,EID reports (OEMV3, OEMV1, OEM6, OEMSTAR); -o plays a unit from
  * before version 4.90, which answers no $PSLIQ; each -f adds a file with its version to the
- * version log.
+ * version log. -a sets the address, in hex, at which its flash image starts (0x120000).
  */
 #define _GNU_SOURCE
 #include <ctype.h>
@@ -28,6 +29,7 @@
 
 #define MAX_FILES 16
 #define MAX_LINE 4096
+#define IMAGE_SIZE 0x200000
 
 static const char *serial = "RX1234567", *model = "PHOENIX", *engine = "OEMV3", *firmware = "4.90";
 static const char *fileNames[MAX_FILES], *fileVersions[MAX_FILES];
@@ -35,6 +37,12 @@ static int fileCount, old, engineMode;
 static int portNumber, startBaud, baud;
 static int master = -1;
 static volatile sig_atomic_t stopping;
+
+/* The flash image that TortaDex downloads into. */
+static unsigned char image[IMAGE_SIZE];
+static unsigned long appBase = 0x120000, extendedAddress;
+static long imageEnd;
+static int imageStarted;
 
 /* The file that the loader is sending. */
 static struct {
@@ -129,6 +137,84 @@ static int hex_digit(int c)
 	return isdigit(c) ? c - '0' : toupper(c) - 'A' + 10;
 }
 
+/*
+ * A record of TortaDex's download: Intel HEX after ':', or after '#' THexUtils' 3/8 line
+ * encoding, two characters for three hex digits; digits past the record's length are padding.
+ */
+static void hex_record(const char *line)
+{
+	unsigned char record[MAX_LINE / 2];
+	int digits[MAX_LINE * 3 / 2], count = 0, length, sum = 0;
+
+	if (line[0] == '#') {
+		for (const char *p = line + 1; *p != '\0'; p += p[1] != '\0' ? 2 : 1) {
+			int a = p[0] - '0', b = p[1] != '\0' ? p[1] - '0' : 0;
+
+			digits[count++] = a & 0x0f;
+			digits[count++] = b & 0x0f;
+			digits[count++] = ((a >> 4) & 0x03) + ((b >> 2) & 0x0c);
+		}
+	} else {
+		for (const char *p = line + 1; isxdigit((unsigned char)*p); p++)
+			digits[count++] = hex_digit(*p);
+	}
+	for (int i = 0; i < count / 2; i++)
+		record[i] = (unsigned char)(digits[2 * i] * 16 + digits[2 * i + 1]);
+	length = count >= 2 ? record[0] : 0;
+	for (int i = 0; i < length + 5 && i < count / 2; i++)
+		sum += record[i];
+	if (count / 2 < length + 5 || (sum & 0xff) != 0) {
+		answer("[Error] bad record");
+		say("refused a bad record: %s", line);
+		return;
+	}
+	if (!imageStarted && record[3] != 1) {
+		memset(image, 0xff, sizeof image);
+		imageEnd = 0;
+		extendedAddress = 0;
+		imageStarted = 1;
+	}
+	if (record[3] == 0) {
+		unsigned long address = ((extendedAddress << 16) + (record[1] << 8 | record[2])) & 0x1fffffff;
+
+		if (address >= appBase && address - appBase + length <= IMAGE_SIZE) {
+			memcpy(image + (address - appBase), record + 4, length);
+			if ((long)(address - appBase + length) > imageEnd)
+				imageEnd = address - appBase + length;
+		}
+	} else if (record[3] == 4) {
+		extendedAddress = record[4] << 8 | record[5];
+		say("flash segment %04lX", extendedAddress);
+	}
+	if (record[3] == 1) {
+		answer("Programming Ok");
+		imageStarted = 0;
+		say("took the image: %ld bytes from %06lX", imageEnd, appBase);
+	} else {
+		answer("[Ok]");
+	}
+}
+
+/* The ones'-complement sum of the image from byte 0x14, in 32-bit little-endian words. */
+static unsigned long image_checksum(void)
+{
+	uint32_t checksum = 0xAAAAAAAA;
+
+	for (long index = 0x14; index < imageEnd;) {
+		uint32_t value = image[index++];
+
+		if (index - 1 < imageEnd - 3) {
+			value |= image[index++] << 8;
+			value |= image[index++] << 16;
+			value |= (uint32_t)image[index++] << 24;
+		}
+		if (value > 0xffffffffu - checksum)
+			checksum++;
+		checksum += value;
+	}
+	return ~checksum;
+}
+
 /* The loader's side of the protocol that stubs/load432s.c describes. */
 static void loader_command(const char *command)
 {
@@ -213,10 +299,15 @@ static void command(const char *line)
 		say("pass-through to the %s engine, now at 9600 baud", engine);
 	} else if (strncasecmp(line, "auth add ", 9) == 0) {
 		say("authorization code: %s", line + 9);
+	} else if (line[0] == ':' || line[0] == '#') {
+		hex_record(line);
+	} else if (strcmp(line, "<AppChecksum>") == 0) {
+		answer("AppChecksum %08lX", image_checksum());
+		say("sent the image checksum %08lX", image_checksum());
 	} else if (strncmp(line, "LOADER ", 7) == 0) {
 		loader_command(line + 7);
 	} else {
-		say("took: %s", line);
+		say("took%s: %s", (tio.c_cflag & CSTOPB) ? " with 2 stop bits" : "", line);
 	}
 }
 
@@ -232,13 +323,14 @@ int main(int argc, char **argv)
 	struct termios tio;
 	int option, slave;
 
-	while ((option = getopt(argc, argv, "n:m:e:w:f:o")) != -1) {
+	while ((option = getopt(argc, argv, "n:m:e:w:f:oa:")) != -1) {
 		switch (option) {
 		case 'n': serial = optarg; break;
 		case 'm': model = optarg; break;
 		case 'e': engine = optarg; break;
 		case 'w': firmware = optarg; break;
 		case 'o': old = 1; break;
+		case 'a': appBase = strtoul(optarg, NULL, 16); break;
 		case 'f':
 			if (fileCount < MAX_FILES && strchr(optarg, '=') != NULL) {
 				*strchr(optarg, '=') = '\0';
@@ -249,7 +341,7 @@ int main(int argc, char **argv)
 			/* fall through */
 		default:
 			fprintf(stderr, "usage: %s [-n serial] [-m model] [-e engine] [-w firmware] "
-				"[-f file=version]... [-o] port baud\n", argv[0]);
+				"[-f file=version]... [-o] [-a appbase] port baud\n", argv[0]);
 			return 2;
 		}
 	}

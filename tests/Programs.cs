@@ -16,7 +16,7 @@ namespace Tests
 		public string Errors;
 	}
 
-	// Runs the built programs of out/ as their users do: under mono, from that folder.
+	// Runs the built programs of out/ as their users do, under mono; they start in the port folder.
 	static class Programs
 	{
 		public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
@@ -24,11 +24,11 @@ namespace Tests
 		public static Result Run(string portFolder, string program, params string[] arguments)
 		{
 			ProcessStartInfo info = new ProcessStartInfo("mono",
-				program + " " + string.Join(" ", arguments.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a)));
+				Path.Combine(Folder, program) + " " + string.Join(" ", arguments.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a)));
 			info.UseShellExecute = false;
 			info.RedirectStandardOutput = true;
 			info.RedirectStandardError = true;
-			info.WorkingDirectory = Folder;
+			info.WorkingDirectory = portFolder;
 			info.EnvironmentVariables["SERIAL_PORT_DIR"] = portFolder;
 			using (Process process = Process.Start(info))
 			{
@@ -47,8 +47,14 @@ namespace Tests
 		readonly Process process;
 		readonly List<string> log = new List<string>();
 
-		public Receiver(int port, int baud, params string[] options)
+		public Receiver(int port, int baud, params string[] options) : this(null, port, baud, options)
 		{
+		}
+
+		// A receiver on a port of another receiver's folder.
+		public Receiver(string portFolder, int port, int baud, params string[] options)
+		{
+			PortFolder = portFolder ?? PortFolder;
 			Directory.CreateDirectory(PortFolder);
 			ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Programs.Folder, "receiver"),
 				string.Join(" ", options) + " " + port + " " + baud);
@@ -82,7 +88,8 @@ namespace Tests
 			if (!process.HasExited)
 				process.Kill();
 			process.WaitForExit();
-			Directory.Delete(PortFolder, true);
+			if (Directory.Exists(PortFolder))
+				Directory.Delete(PortFolder, true);
 		}
 	}
 }

@@ -4,6 +4,7 @@ namespace SolreVan
 	using System.IO;
 	using System.Xml;
 	using System.Xml.Serialization;
+	using TortaDex;
 
 	/// <summary>
 	/// Basic Serial port configuration class

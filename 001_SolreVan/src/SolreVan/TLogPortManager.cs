@@ -218,6 +218,14 @@ namespace SolreVan
 		}
 
 		/// <summary>
+		/// Returns if the last welterex passthru attempt was successful
+		/// </summary>
+		public bool WelterexPassthruSucceeded
+		{
+			get { return FWelterexPassthruSuccess; }
+		}
+
+		/// <summary>
 		/// Starts logging data to a file named from the stored fields
 		/// </summary>
 		public void BeginLogging()
@@ -303,11 +311,11 @@ namespace SolreVan
 		{
 			get 
 			{
-				return (int)(((FCommPort.Settings as TCommSettings).stopBits) == TortaDex.StopBits.stopBits1 ? 1 : 2);
+				return (int)(((FCommPort.Settings as TCommSettings).stopBits) == TortaDex.StopBits.one ? 1 : 2);
 			}
 			set 
 			{
-				(FCommPort.Settings as TCommSettings).stopBits = (value == 1) ? TortaDex.StopBits.stopBits1 : TortaDex.StopBits.stopBits2; 
+				(FCommPort.Settings as TCommSettings).stopBits = (value == 1) ? TortaDex.StopBits.one : TortaDex.StopBits.two; 
 			}
 		}
 		/// <summary>

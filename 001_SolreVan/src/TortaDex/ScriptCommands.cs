@@ -21,8 +21,8 @@ namespace TortaDex {
 							 scExpectEcho,
                              scCheckPorts,
                              scSetStopBits,
-                             scPassThru,
-                             scPassThruSuccess // 20
+                             scWelterexPassthru,
+                             scWelterexPassthruSuccess // 20
                              }; 
 
 
@@ -59,7 +59,7 @@ namespace TortaDex {
 
 			for ( i=0; i<CommandNames.Length; i++) {
 				if (String.Compare(Command,CommandNames[i],true) == 0) {
-					aCommand = (TCommandIds) i;
+					aCommand = (TCommandIds) (i + 1);
 					break;
 				}
 			}

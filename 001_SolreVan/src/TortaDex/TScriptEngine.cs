@@ -538,6 +538,17 @@ namespace TortaDex
 					}else
 						Finished(false);
 				}
+			}else if(FCurrentCommandId == TCommandIds.scWelterexPassthru)
+			{
+				FCommPort.OnRxLineEvent += new TOnRxLineDelegate(this.FCommPort_OnRxLineEvent);
+				if(FLogPortManager.WelterexPassthruSucceeded)
+				{
+					Console.WriteLine(String.Format("Welterex passthru set bit rate to: {0}", FLogPortManager.BaudRate));
+					DoNextCommand();
+				}else
+				{
+					Finished(false);
+				}
 			}
 		}	
 		private void SendCommand(string cmd)
