@@ -9,7 +9,6 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
 using WindowsMessages;
-using OblaTro.Webb;
 namespace Raven.DorsaTro
 {
 	/// <summary>

@@ -128,7 +128,7 @@ namespace Raven.DorsaTro
 			TreeNodeCollection	root = InstallTree.Nodes;
 			root.Clear();
 
-			foreach (IProduct product in installList.CloneProducts( CloneLevel.Products ))
+			foreach (IProduct product in installList.CloneProducts( CloneLevel.Shallow ))
 			{
 				TreeNode			productNode = new TreeNode(string.Format("PRODUCT: {0}", product.Name));
 				// Checked is set before the node is added, so while the tree is built no
@@ -139,7 +139,7 @@ namespace Raven.DorsaTro
 				root.Add(productNode);
 				TreeNodeCollection	productRoot = productNode.Nodes;
 
-				IFile[] files = product.CloneFiles(CloneLevel.Products);
+				IFile[] files = product.CloneFiles(CloneLevel.Shallow);
 				foreach (IFile file in files)
 				{
 					TreeNode			fileNode = new TreeNode(string.Format("FILE: {0}", file.Name));
@@ -148,7 +148,7 @@ namespace Raven.DorsaTro
 					productRoot.Add(fileNode);
 					TreeNodeCollection	fileRoot = fileNode.Nodes;
 
-					IVariation[]	variations = file.CloneVariations(CloneLevel.Products);
+					IVariation[]	variations = file.CloneVariations(CloneLevel.Shallow);
 					foreach (IVariation variation in variations)
 					{
 						TreeNode		versionNode = new TreeNode(string.Format("VERSION: {0}", variation.Version));

@@ -13,12 +13,9 @@ using System.IO;
 using System.Reflection;
 using System.Xml;
 using System.Windows.Forms;
-using Raven.ReceiverPackets;
 using System.Diagnostics;
 using System;
 using System.Collections;
-
-using Raven.UserPackets;
 
 namespace Raven.DorsaTro
 {
@@ -44,8 +41,8 @@ namespace Raven.DorsaTro
         private System.Windows.Forms.MenuItem HelpContentsMenu;
         private System.ComponentModel.Container components = null;
         /// <summary>
-        /// Set by SetDirectory. It stays empty when the assembly path has no backslash, and it is
-        /// the base for the config file, the open dialog folder and the help pages.
+        /// Set by SetDirectory. It stays empty when the assembly path has no directory separator,
+        /// and it is the base for the config file, the open dialog folder and the help pages.
         /// </summary>
         private static string assemblyDirectory = string.Empty;
         private static readonly string configName = string.Empty;
@@ -91,6 +88,12 @@ namespace Raven.DorsaTro
                 MruObject mru = (MruObject)MDIForm.mruList[i];
                 this.SetMruMenu(mru);
             }
+        }
+
+        [STAThread]
+        static void Main()
+        {
+            Application.Run(new MDIForm());
         }
 
         //-----------------------------------------------------------------------
@@ -568,9 +571,10 @@ namespace Raven.DorsaTro
         // Gets the directory that the executable is running in.
         private static void SetDirectory()
         {
-            // Cuts the path at the last backslash. For C:\Tools\Loader.exe the result is C:\Tools.
+            // Cuts the path at the last directory separator. For C:\Tools\Loader.exe the result is
+            // C:\Tools, and for /opt/tools/Loader.exe it is /opt/tools.
             string fileName = Assembly.GetExecutingAssembly().Location;
-            int index = fileName.LastIndexOf("\\");
+            int index = fileName.LastIndexOf(Path.DirectorySeparatorChar);
             if ( index != -1 )
                 MDIForm.assemblyDirectory = fileName.Remove(index,fileName.Length-index);
         }
@@ -649,22 +653,22 @@ namespace Raven.DorsaTro
             // another matching message arrives.
             switch ( (uint)intMessage.Msg )
             {
-                case (uint)WindowMessages.WM_RECEIVER_P300A:
+                case (uint)WindowsMessages.WM.P300A_DETECTED:
                     this.receiverType = RT.RECEIVER_P300A_OEMV;
                     break;
-                case (uint)WindowMessages.WM_RECEIVER_P300B:
+                case (uint)WindowsMessages.WM.P300B_DETECTED:
                     this.receiverType = RT.RECEIVER_P300B;
                     break;
-                case (uint)WindowMessages.WM_RECEIVER_P200N:
+                case (uint)WindowsMessages.WM.P200N_DETECTED:
                     this.receiverType = RT.RECEIVER_P200N;
                     break;
-                case (uint)WindowMessages.WM_RECEIVER_P200NOEMSTAR:
+                case (uint)WindowsMessages.WM.P200NOEMSTAR_DETECTED:
                     this.receiverType = RT.RECEIVER_P200NOEMSTAR;
                     break;
-                case (uint)WindowMessages.WM_RECEIVER_P300USB:
+                case (uint)WindowsMessages.WM.P300USB_DETECTED:
                     this.receiverType = RT.RECEIVER_P300USB;
                     break;
-                case (uint)WindowMessages.WM_RECEIVER_COMPLETE:
+                case (uint)WindowsMessages.WM.P300B_PASSTHRUSUCCESS:
                     this.receiverStatus = RS.RECEIVER_IN_PASSTHRU;
                     break;
             }

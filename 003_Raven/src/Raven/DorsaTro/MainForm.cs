@@ -17,6 +17,9 @@ namespace Raven.DorsaTro
 		private System.Windows.Forms.MenuItem FileMenu;
 		private System.Windows.Forms.MenuItem PortMenu;
 		private System.Windows.Forms.MenuItem PortSettingsMenu;
+		private System.Windows.Forms.MenuItem PortAutobaudMenu;
+		private System.Windows.Forms.MenuItem PortAutodetectMenu;
+		private System.Windows.Forms.MenuItem OptionsInstallMenu;
 		private System.Windows.Forms.RichTextBox MessageEdit;
 		private System.Windows.Forms.StatusBar StatusBar;
 		private System.Windows.Forms.Panel ProgressPanel;
@@ -71,8 +74,11 @@ namespace Raven.DorsaTro
 			this.FileSaveLogMenu = new System.Windows.Forms.MenuItem();
 			this.PortMenu = new System.Windows.Forms.MenuItem();
 			this.PortSettingsMenu = new System.Windows.Forms.MenuItem();
+			this.PortAutobaudMenu = new System.Windows.Forms.MenuItem();
+			this.PortAutodetectMenu = new System.Windows.Forms.MenuItem();
 			this.OptionsMenu = new System.Windows.Forms.MenuItem();
 			this.OptionsReloadMenu = new System.Windows.Forms.MenuItem();
+			this.OptionsInstallMenu = new System.Windows.Forms.MenuItem();
 			this.ToolsMenu = new System.Windows.Forms.MenuItem();
 			this.ToolsAuthorizationMenu = new System.Windows.Forms.MenuItem();
 			this.MessageEdit = new System.Windows.Forms.RichTextBox();
@@ -160,7 +166,9 @@ namespace Raven.DorsaTro
 			// 
 			this.PortMenu.Index = 1;
 			this.PortMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																					 this.PortSettingsMenu});
+																					 this.PortSettingsMenu,
+																					 this.PortAutobaudMenu,
+																					 this.PortAutodetectMenu});
 			this.PortMenu.MergeOrder = 1;
 			this.PortMenu.Text = "COM &Port";
 			// 
@@ -170,11 +178,24 @@ namespace Raven.DorsaTro
 			this.PortSettingsMenu.Text = "&Settings...";
 			this.PortSettingsMenu.Click += new System.EventHandler(this.SettingsComMenu_Click);
 			// 
+			// PortAutobaudMenu
+			// 
+			this.PortAutobaudMenu.Index = 1;
+			this.PortAutobaudMenu.Text = "Auto&baud";
+			this.PortAutobaudMenu.Click += new System.EventHandler(this.PortAutobaudMenu_Click);
+			// 
+			// PortAutodetectMenu
+			// 
+			this.PortAutodetectMenu.Index = 2;
+			this.PortAutodetectMenu.Text = "Auto&detect";
+			this.PortAutodetectMenu.Click += new System.EventHandler(this.PortAutodetectMenu_Click);
+			// 
 			// OptionsMenu
 			// 
 			this.OptionsMenu.Index = 2;
 			this.OptionsMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																						this.OptionsReloadMenu});
+																						this.OptionsReloadMenu,
+																						this.OptionsInstallMenu});
 			this.OptionsMenu.MergeOrder = 2;
 			this.OptionsMenu.Text = "&Options";
 			// 
@@ -184,6 +205,12 @@ namespace Raven.DorsaTro
 			this.OptionsReloadMenu.Index = 0;
 			this.OptionsReloadMenu.Text = "Auto &Reload";
 			this.OptionsReloadMenu.Click += new System.EventHandler(this.OptionsReloadMenu_Click);
+			// 
+			// OptionsInstallMenu
+			// 
+			this.OptionsInstallMenu.Index = 1;
+			this.OptionsInstallMenu.Text = "&Install List...";
+			this.OptionsInstallMenu.Click += new System.EventHandler(this.OptionsInstallMenu_Click);
 			// 
 			// ToolsMenu
 			// 
@@ -371,7 +398,8 @@ namespace Raven.DorsaTro
 			// menuItem3
 			// 
 			this.menuItem3.Index = 0;
-			this.menuItem3.Text = "";
+			this.menuItem3.Text = "&Download...";
+			this.menuItem3.Click += new System.EventHandler(this.ToolsDownloadMenu_Click);
 			// 
 			// MainForm
 			// 
@@ -1250,7 +1278,7 @@ namespace Raven.DorsaTro
 		private void SetProduct()
 		{
 			ProductCombo.Items.Clear();
-			Raven.XmlInstallList.IProduct[] items = installList.CloneProducts(Raven.XmlInstallList.CloneLevel.Alias);
+			Raven.XmlInstallList.IProduct[] items = installList.CloneProducts(Raven.XmlInstallList.CloneLevel.Shallow);
 			foreach(Raven.XmlInstallList.IProduct item in items)
 			{
 				ProductCombo.Items.Add(item.Name);
