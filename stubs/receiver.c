@@ -299,6 +299,10 @@ static void command(const char *line)
 		say("pass-through to the %s engine, now at 9600 baud", engine);
 	} else if (strncasecmp(line, "auth add ", 9) == 0) {
 		say("authorization code: %s", line + 9);
+	} else if (strncasecmp(line, "auth ", 5) == 0) {
+		say("authorization code: %s", line + 5);
+	} else if (strncasecmp(line, "$PSLIS,RKC,GPS,", 15) == 0) {
+		say("authorization code: %s", line + 15);
 	} else if (line[0] == ':' || line[0] == '#') {
 		hex_record(line);
 	} else if (strcmp(line, "<AppChecksum>") == 0) {
