@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -49,15 +50,19 @@ namespace Tests
 
 		static readonly System.Collections.Generic.HashSet<Form> answered = new System.Collections.Generic.HashSet<Form>();
 
-		// Answers the next dialog that pick finds, from a timer that runs in the dialog's loop.
+		// Answers the next dialog that pick finds in the next 30 seconds, from a timer that runs in
+		// the dialog's loop; a message box over it is answered first.
 		public static void Answer(Func<Form, bool> pick, Action<Form> answer)
 		{
 			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+			int ticks = 0;
 			timer.Interval = 100;
 			timer.Tick += (sender, e) =>
 			{
-				Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Visible && !answered.Contains(form) && pick(form));
-				if (dialog != null)
+				Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Visible && !answered.Contains(form));
+				if (++ticks == 300)
+					timer.Stop();
+				else if (dialog != null && pick(dialog))
 				{
 					timer.Stop();
 					answered.Add(dialog);
@@ -138,6 +143,29 @@ namespace Tests
 			if (Directory.Exists(recent))
 				Directory.Delete(recent, true);
 			Restart();
+		}
+	}
+
+	// A process named DorsaTro, the name that the program's launcher gives it: TortaDex looks for
+	// it before it sends its window messages, which go to every top-level window of the display.
+	sealed class ProcessNamedDorsaTro : IDisposable
+	{
+		readonly string folder = Path.Combine(Path.GetTempPath(), "named-" + Guid.NewGuid().ToString("N"));
+		readonly Process process;
+
+		public ProcessNamedDorsaTro()
+		{
+			Directory.CreateDirectory(folder);
+			File.Copy("/bin/sleep", Path.Combine(folder, "DorsaTro"));
+			Process.Start("chmod", "+x " + Path.Combine(folder, "DorsaTro")).WaitForExit();
+			process = Process.Start(Path.Combine(folder, "DorsaTro"), "600");
+		}
+
+		public void Dispose()
+		{
+			process.Kill();
+			process.WaitForExit();
+			Directory.Delete(folder, true);
 		}
 	}
 }

@@ -334,7 +334,7 @@ namespace Raven.DorsaTro
 				| System.Windows.Forms.AnchorStyles.Right)));
 			this.ProgressBar.Location = new System.Drawing.Point(140, 84);
 			this.ProgressBar.Name = "ProgressBar";
-			this.ProgressBar.Size = new System.Drawing.Size(356, 23);
+			this.ProgressBar.Size = new System.Drawing.Size(280, 23);
 			this.ProgressBar.Step = 1;
 			this.ProgressBar.TabIndex = 1;
 			// 
@@ -346,7 +346,6 @@ namespace Raven.DorsaTro
 			this.AbortButton.Name = "AbortButton";
 			this.AbortButton.TabIndex = 0;
 			this.AbortButton.Text = "Abort";
-			this.AbortButton.Visible = false;
 			this.AbortButton.Click += new System.EventHandler(this.AbortButton_Click);
 			// 
 			// ProductLabel
@@ -759,10 +758,11 @@ namespace Raven.DorsaTro
 			// do windows gui stuff
 			InitializeComponent();
 		
-			// wire windows messages to exit routine
-			consoleThread.ExitEvent += new ConsoleThread.ExitDelegate(OnExit);
-			consoleThread.StdOutThread.MessageEvent += new StreamThread.MessageDelegate(OnMessage);
-			consoleThread.StdErrThread.MessageEvent += new StreamThread.MessageDelegate(OnError);
+			// wire windows messages to exit routine; they come on the console thread's own threads,
+			// and the controls are touched on this form's thread only
+			consoleThread.ExitEvent += delegate(int exitResult) { Invoke(new ConsoleThread.ExitDelegate(OnExit), new object[] { exitResult }); };
+			consoleThread.StdOutThread.MessageEvent += delegate(string message) { Invoke(new StreamThread.MessageDelegate(OnMessage), new object[] { message }); };
+			consoleThread.StdErrThread.MessageEvent += delegate(string message) { Invoke(new StreamThread.MessageDelegate(OnError), new object[] { message }); };
 			
 			// setup stuff
 			ConnectionBaud = port.ConnectionBaud;
