@@ -9,6 +9,7 @@
 #include <string.h>
 #include <strings.h>
 #include <sys/file.h>
+#include <time.h>
 #include <unistd.h>
 
 #include "comport.h"
@@ -92,4 +93,12 @@ int comport_set_baud(int fd, int baud)
 	cfsetispeed(&tio, speed);
 	cfsetospeed(&tio, speed);
 	return tcsetattr(fd, TCSANOW, &tio);
+}
+
+long long comport_now_ms(void)
+{
+	struct timespec ts;
+
+	clock_gettime(CLOCK_MONOTONIC, &ts);
+	return ts.tv_sec * 1000LL + ts.tv_nsec / 1000000;
 }

@@ -27,5 +27,7 @@ speed_t comport_speed(int baud);
 int comport_baud(speed_t speed);
 /* Sets the tty's baud rate; -1 for a rate it doesn't take. */
 int comport_set_baud(int fd, int baud);
+/* A monotonic clock in milliseconds, for timeouts. */
+long long comport_now_ms(void);
 
 #endif

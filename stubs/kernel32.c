@@ -7,7 +7,6 @@
 #include <poll.h>
 #include <stdint.h>
 #include <string.h>
-#include <time.h>
 #include <unistd.h>
 
 #include "comport.h"
@@ -151,14 +150,6 @@ BOOL SetCommTimeouts(HANDLE handle, const COMMTIMEOUTS *commTimeouts)
 	return 1;
 }
 
-static long long now_ms(void)
-{
-	struct timespec ts;
-
-	clock_gettime(CLOCK_MONOTONIC, &ts);
-	return ts.tv_sec * 1000LL + ts.tv_nsec / 1000000;
-}
-
 /*
  * With ReadIntervalTimeout MAXDWORD and no total timeout, returns at once with what is there;
  * otherwise waits for the bytes asked for, up to the total timeout when there is one.
@@ -166,7 +157,7 @@ static long long now_ms(void)
 BOOL ReadFile(HANDLE handle, uint8_t *buffer, DWORD count, DWORD *read_count, void *overlapped)
 {
 	const COMMTIMEOUTS *t;
-	long long total, deadline;
+	long long total, deadline, left;
 	DWORD got = 0;
 
 	*read_count = 0;
@@ -174,7 +165,7 @@ BOOL ReadFile(HANDLE handle, uint8_t *buffer, DWORD count, DWORD *read_count, vo
 		return fail(ERROR_INVALID_HANDLE);
 	t = &timeouts[handle];
 	total = (long long)t->ReadTotalTimeoutMultiplier * count + t->ReadTotalTimeoutConstant;
-	deadline = now_ms() + total;
+	deadline = comport_now_ms() + total;
 	for (;;) {
 		ssize_t r = read(handle, buffer + got, count - got);
 		struct pollfd pfd = { (int)handle, POLLIN, 0 };
@@ -185,9 +176,10 @@ BOOL ReadFile(HANDLE handle, uint8_t *buffer, DWORD count, DWORD *read_count, vo
 			return fail(ERROR_INVALID_HANDLE);
 		if (got == count || (t->ReadIntervalTimeout == MAXDWORD && total == 0))
 			break;
-		if (total > 0 && now_ms() >= deadline)
+		left = deadline - comport_now_ms();
+		if (total > 0 && left <= 0)
 			break;
-		poll(&pfd, 1, total > 0 ? (int)(deadline - now_ms()) : -1);
+		poll(&pfd, 1, total > 0 ? (int)left : -1);
 	}
 	*read_count = got;
 	return 1;

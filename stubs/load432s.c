@@ -11,13 +11,13 @@
  *   LOADER END                  -> LOADER DONE <bytes> <checksum>, both counted by the receiver
  *   LOADER RESET                -> LOADER RESETTING
  */
+#include <errno.h>
 #include <poll.h>
 #include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <time.h>
 #include <unistd.h>
 
 #include "comport.h"
@@ -66,30 +66,24 @@ static void send_line(const char *format, ...)
 
 		if (r > 0)
 			sent += r;
+		else if (r < 0 && errno != EAGAIN)
+			return;
 		else
 			poll(&pfd, 1, 100);
 	}
 }
 
-static long long now_ms(void)
-{
-	struct timespec ts;
-
-	clock_gettime(CLOCK_MONOTONIC, &ts);
-	return ts.tv_sec * 1000LL + ts.tv_nsec / 1000000;
-}
-
 /* Waits up to timeout ms for a line that starts with prefix; other lines are passed over. */
 static int expect(const char *prefix, char *line, size_t size, int timeout)
 {
-	long long deadline = now_ms() + timeout;
+	long long deadline = comport_now_ms() + timeout, left;
 	size_t length = 0;
 	char c;
 
-	while (now_ms() < deadline) {
+	while ((left = deadline - comport_now_ms()) > 0) {
 		struct pollfd pfd = { fd, POLLIN, 0 };
 
-		if (poll(&pfd, 1, (int)(deadline - now_ms())) <= 0 || read(fd, &c, 1) != 1)
+		if (poll(&pfd, 1, (int)left) <= 0 || read(fd, &c, 1) != 1)
 			continue;
 		if (c != '\r' && c != '\n') {
 			if (length < size - 1)

@@ -161,6 +161,14 @@ namespace Tests
 				Assert.Contains("Welterex passthru set bit rate to: 9600", result.Output);
 				Assert.Contains("pass-through to the OEMV3 engine, now at 9600 baud", receiver.Log);
 			}
+
+			// A unit from before 4.90 has no pass-through.
+			using (Receiver receiver = new Receiver(6, 19200, "-o"))
+			{
+				Result result = Run(receiver, "~AutoBaud\n~WelterexPassthru\n~WelterexPassthruSuccess\n", "6", "19200");
+				Assert.Equal(-1, (sbyte)result.ExitCode);
+				Assert.Contains("Welterex Passthru failure", result.Output);
+			}
 		}
 
 		[Fact]

@@ -324,9 +324,9 @@ namespace TortaDex
 							if(FLogPortManager == null)
 							{
 								FLogPortManager = new TLogPortManager(FCommPort);
+								FLogPortManager.OnLogPortInfoChange += new TOnNotifyDelegate(this.FLogPortManager_OnLogPortInfoChange);
 							}
 							FCommPort.OnRxLineEvent -= new TOnRxLineDelegate(this.FCommPort_OnRxLineEvent);
-							FLogPortManager.OnLogPortInfoChange += new TOnNotifyDelegate(this.FLogPortManager_OnLogPortInfoChange);
 							FLogPortManager.AutoBaud();
 							break;
 						case TCommandIds.scResumeOnError:
@@ -367,9 +367,9 @@ namespace TortaDex
 							if (FLogPortManager == null)
 							{
 								FLogPortManager = new TLogPortManager(FCommPort);
+								FLogPortManager.OnLogPortInfoChange += new TOnNotifyDelegate(this.FLogPortManager_OnLogPortInfoChange);
 							}
 							FCommPort.OnRxLineEvent -= new TOnRxLineDelegate(this.FCommPort_OnRxLineEvent);
-							FLogPortManager.OnLogPortInfoChange += new TOnNotifyDelegate(this.FLogPortManager_OnLogPortInfoChange);
 							FLogPortManager.WelterexPassthru();
 							break;
 						case TCommandIds.scWelterexPassthruSuccess:
