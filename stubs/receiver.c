@@ -143,7 +143,7 @@ static int hex_digit(int c)
  */
 static void hex_record(const char *line)
 {
-	unsigned char record[MAX_LINE / 2];
+	unsigned char record[MAX_LINE * 3 / 4];
 	int digits[MAX_LINE * 3 / 2], count = 0, length, sum = 0;
 
 	if (line[0] == '#') {
@@ -306,8 +306,10 @@ static void command(const char *line)
 	} else if (line[0] == ':' || line[0] == '#') {
 		hex_record(line);
 	} else if (strcmp(line, "<AppChecksum>") == 0) {
-		answer("AppChecksum %08lX", image_checksum());
-		say("sent the image checksum %08lX", image_checksum());
+		unsigned long checksum = image_checksum();
+
+		answer("AppChecksum %08lX", checksum);
+		say("sent the image checksum %08lX", checksum);
 	} else if (strncmp(line, "LOADER ", 7) == 0) {
 		loader_command(line + 7);
 	} else {

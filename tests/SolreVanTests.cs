@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using SolreVan;
 using TortaDex;
@@ -12,16 +11,6 @@ namespace Tests
 	// The SolreVan calls that no script makes, against the receiver stand-in.
 	public class SolreVanTests
 	{
-		// Runs the form's message loop until the condition holds or the time is up.
-		static void Pump(Func<bool> condition, int milliseconds)
-		{
-			for (int waited = 0; waited < milliseconds && !condition(); waited += 20)
-			{
-				Application.DoEvents();
-				Thread.Sleep(20);
-			}
-		}
-
 		[Fact]
 		public void QueryFillsTheFieldsAndLoggingWritesTheSession()
 		{
@@ -33,7 +22,7 @@ namespace Tests
 				TLogPortManager manager = new TLogPortManager(new TComPortDotNet(3, 19200, form));
 
 				manager.QueryAndPopulateFields();
-				Pump(() => manager.SerialNumber != null, 5000);
+				Screens.Pump(() => manager.SerialNumber != null, 5000);
 				Assert.Equal("SN42", manager.SerialNumber);
 				Assert.Equal("PHOENIX", manager.Model);
 				Assert.Equal("4.95", manager.FirmwareVersion);
@@ -43,7 +32,7 @@ namespace Tests
 				manager.Description = "field test";
 				manager.BeginLogging();
 				Assert.True(manager.Logging);
-				Pump(() => false, 1000);
+				Screens.Pump(() => false, 1000);
 				manager.StopLogging();
 				Assert.False(manager.CommPort.IsOpen);
 				string text = File.ReadAllText(manager.FullFileName);
@@ -54,7 +43,7 @@ namespace Tests
 
 				manager.BinaryMode = true;
 				manager.BeginLogging();
-				Pump(() => false, 1000);
+				Screens.Pump(() => false, 1000);
 				manager.StopLogging();
 				string binary = File.ReadAllText(Path.Combine(receiver.PortFolder, " PHOENIX snSN42 v4.95 COM30.log"));
 				Assert.Contains("$PSLIQ,CCT\r\n", binary);
