@@ -1,5 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Text;
+using SolreVan;
 using TortaDex;
 using Xunit;
 
@@ -64,6 +69,52 @@ namespace Tests
 				Assert.Equal(new string('0', decoded.Length - line.Length), decoded.Substring(line.Length));
 			}
 			Assert.Throws<System.Exception>(() => hex.Uncompress64bitEncLine(":00"));
+		}
+
+		// A port whose answers to the lines sent wait until the test hands them on.
+		sealed class AnsweringPort : ICommPort
+		{
+			public event TOnRxLineDelegate OnRxLineEvent;
+			public event TOnTxLineDelegate OnTxLineEvent { add { } remove { } }
+			public event TOnRxDataDelegate OnRxDataEvent { add { } remove { } }
+			public Func<string, string> Answer;
+			public readonly Queue<string> Answers = new Queue<string>();
+			public bool IsOpen { get; set; }
+			public ICommSettings Settings { get { return null; } }
+			public void Open() { throw new IOException("COM9 not available"); }
+			public void Open(int Port, int Baud) { Open(); }
+			public void Close() { IsOpen = false; }
+			public void SendStringCRLF(string s) { Answers.Enqueue(Answer(s)); }
+			public void HandOn() { OnRxLineEvent(this, Answers.Dequeue()); }
+		}
+
+		[Fact]
+		public void LoaderRetriesEachLineAndEndsWhenThePortFails()
+		{
+			// Twelve records and the end, each refused once: one retry a line, under the limit.
+			StringBuilder hex = new StringBuilder(":020000040012E8\n");
+			for (int address = 0x20; address < 0x50; address += 4)
+				hex.AppendFormat(":04{0:X4}0001000000{1:X2}\n", address, (byte)-(5 + (address >> 8) + (address & 0xff)));
+			hex.Append(":00000001FF\n");
+			HashSet<string> refused = new HashSet<string>();
+			AnsweringPort port = new AnsweringPort { IsOpen = true, Answer = line => refused.Add(line) ? "[Error] bad record" : "[Ok]" };
+			TTortaDex loader = new TTortaDex(new MemoryStream(Encoding.ASCII.GetBytes(hex.ToString())), port);
+			int finished = 0;
+			loader.OnFinishedEvent += () => finished++;
+			loader.Run();
+			while (port.Answers.Count > 0 && finished == 0)
+				port.HandOn();
+			Assert.Equal(1, finished);
+			Assert.True(loader.Successful);
+			Assert.Equal(14, refused.Count);
+
+			// A port that does not open ends the download as failed.
+			port = new AnsweringPort();
+			loader = new TTortaDex(new MemoryStream(Encoding.ASCII.GetBytes(hex.ToString())), port);
+			loader.OnFinishedEvent += () => finished++;
+			loader.Run();
+			Assert.Equal(2, finished);
+			Assert.False(loader.Successful);
 		}
 
 		[Fact]

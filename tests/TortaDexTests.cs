@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using TortaDex;
 using Xunit;
 
 namespace Tests
@@ -111,6 +112,38 @@ namespace Tests
 				Assert.Contains("flash segment 0013", receiver.Log);
 				Assert.Contains("took the image: 65664 bytes from 120000", receiver.Log);
 				Assert.Contains("sent the image checksum", receiver.Log);
+
+				// A second image after the first is sent in its turn; the loaders that are done
+				// no longer take the receiver's lines.
+				string first = Path.Combine(receiver.PortFolder, "first.hex");
+				File.Copy(HexFile(receiver), first);
+				string second = HexFile(receiver, 0x13);
+				result = Run(receiver, "~Download " + first + "\n~Download " + second + "\n~VerifyChecksum\n"
+					+ "log versiona\n~WaitForMsg 2000 VERSIONA\n", "4");
+				Assert.Equal(0, result.ExitCode);
+				Assert.Contains("took the image: 65664 bytes from 120000\nflash segment 0013\nflash segment 0014", receiver.Log);
+				Assert.Single(result.Output.Split('\n'), line => line.Contains("#VERSIONA"));
+			}
+		}
+
+		[Fact]
+		public void AChecksumThatDiffersEndsTheScriptOnce()
+		{
+			using (Receiver receiver = new Receiver(4, 19200))
+			{
+				Environment.SetEnvironmentVariable("SERIAL_PORT_DIR", receiver.PortFolder);
+				string script = Path.Combine(receiver.PortFolder, "script.txt");
+				// TortaDex builds its image from 0x110000, the receiver from 0x120000.
+				File.WriteAllText(script, "~AppBase 110000\n~Download " + HexFile(receiver) + "\n~VerifyChecksum\n");
+				TScriptEngine engine = new TScriptEngine(script, 4);
+				int finished = 0;
+				engine.OnFinished += () => finished++;
+				engine.DoNextCommand();
+				// Past the checksum's timeout.
+				Screens.Pump(() => false, 7000);
+				Assert.Contains("sent the image checksum", receiver.Log);
+				Assert.Equal(1, finished);
+				Assert.False(engine.Success);
 			}
 		}
 

@@ -28,22 +28,22 @@ namespace TortaDex  {
 
 			FConsoleArgs = args;
 
-			// first argument path to download script
-			if (args.Length > 0){
-				ScriptFile = args[0];
-			}
-			// second argument port number
-			if (args.Length > 1)  {
-				iPortNumber =  Convert.ToInt32(args[1]);
-			}
-
-			// third argument baud rate
-			if (args.Length > 2) {
-				iBaudRate = Convert.ToInt32(args[2]);
-			}
-
-			// create script engine and begin processing
 			try {
+				// first argument path to download script
+				if (args.Length > 0){
+					ScriptFile = args[0];
+				}
+				// second argument port number
+				if (args.Length > 1)  {
+					iPortNumber =  Convert.ToInt32(args[1]);
+				}
+
+				// third argument baud rate
+				if (args.Length > 2) {
+					iBaudRate = Convert.ToInt32(args[2]);
+				}
+
+				// create script engine and begin processing
 				FScriptEngine = new TScriptEngine(ScriptFile,iPortNumber,iBaudRate);
 				FScriptEngine.OnFinished += new ParamLessDelegate(FScriptEngine_OnFinished);
 				FScriptEngine.DoNextCommand();

@@ -90,6 +90,8 @@ namespace TortaDex {
 					status = HexStatus.HEX_RECORD_FORMAT_ERROR;
 				else {
 					Length = AsciiHexU8(lineBuf.Substring(1,2));
+					if (lineBuf.Length < (Length+5)*2 + 1)
+						status = HexStatus.HEX_RECORD_FORMAT_ERROR;
 				}
 			}
 			if (status == HexStatus.HEX_OK) {

@@ -63,11 +63,17 @@ namespace TortaDex
 			FCommPort.Open();
 			if(!FCommPort.IsOpen)
 			{
+				FScriptFile.Close();
 				throw new Exception(String.Format("{0} is not available", FCommPort.ToString()));
 			}
 			FCommandQueue = new Queue();
-			LoadQueue();
-			FScriptFile.Close();
+			try
+			{
+				LoadQueue();
+			}finally
+			{
+				FScriptFile.Close();
+			}
 			FTimer = new System.Timers.Timer(1000);
 			FTimer.AutoReset = false;
 			FTimer.Elapsed += new System.Timers.ElapsedEventHandler(FTimer_Elapsed);
@@ -301,7 +307,7 @@ namespace TortaDex
 							break;
 						case TCommandIds.scDownload:
 							FCommPort.OnRxLineEvent -= new TOnRxLineDelegate(this.FCommPort_OnRxLineEvent);
-							if(FLoader == null)
+							if(FLoader == null || FLoader.Finished)
 							{
 								FLoader = new TTortaDex(new FileStream(parsedCommand[1], FileMode.Open, FileAccess.Read), FCommPort, FAppBase);
 							}
@@ -477,6 +483,7 @@ namespace TortaDex
 				if(chsum != this.FLoader.ImageChecksum)
 				{
 					Console.WriteLine(items[1]+" != "+FLoader.ImageChecksum.ToString("X"));
+					FTimer.Enabled = false;
 					Finished(false);
 					return false;
 				}
@@ -484,6 +491,7 @@ namespace TortaDex
 			}catch(Exception e)
 			{
 				Console.WriteLine("VerifyCheckSumResult error: " + e.Message);
+				FTimer.Enabled = false;
 				Finished(false);
 				return false;
 			}

@@ -102,7 +102,7 @@ namespace TortaDex
 			catch(Exception e)
 			{
 				Console.WriteLine(e.Message);
-				ProcessEvent(TLoaderEvent.leFailure);
+				ProcessEvent(TLoaderEvent.leCancel);
 			}
 		}
 
@@ -177,6 +177,7 @@ namespace TortaDex
 		private void InternalSend(string line)
 		{
 			FLinesSentQueue.Enqueue(line);
+			FErrorCount = 0;
 			FCommPort.SendStringCRLF(line);
 			ResetTimer();
 		}
@@ -185,6 +186,8 @@ namespace TortaDex
 			if(FSendState == TSendState.ssIdle || FSendState == TSendState.ssFullSpeed)
 			{
 				string line = FInputReader.ReadLine();
+				while(line != null && line.Length == 0)
+					line = FInputReader.ReadLine();
 				if(line != null)
 				{
 					if(line[0] != ':') 
@@ -263,6 +266,7 @@ namespace TortaDex
 
 		private void RaiseFinished()
 		{
+			FCommPort.OnRxLineEvent -= new TOnRxLineDelegate(this.FCommPort_OnRxLineEvent);
 			if(finishedEventSource != null)
 			{
 				try
