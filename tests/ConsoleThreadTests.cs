@@ -78,6 +78,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void StreamThreadEndsWithItsStream()
+		{
+			// The end comes to the subscribers once, as null, and ends the worker.
+			StreamThread reader = new StreamThread();
+			int ends = 0;
+			reader.MessageEvent += line => { if (line == null) Interlocked.Increment(ref ends); };
+			reader.Stream = new StreamReader(new MemoryStream(new byte[] { 65, 10, 66, 10 }));
+			reader.Start();
+			Assert.True(SpinWait.SpinUntil(() => !reader.IsRunning, 5000));
+			Assert.Equal(1, ends);
+		}
+
+		[Fact]
 		public void StopEndsTheRunAsFailedAndAbortRaisesNothing()
 		{
 			string program = Program("echo started\nexec sleep 30");

@@ -155,6 +155,12 @@ namespace Tests
 						Assert.Contains("authorization code: 1234 ABCD " + type, receiver.Log);
 					}
 				}
+
+				// Cancelled, nothing runs and the session leaves the run state.
+				Screens.Answer<FormAuthorization>(dialog => Screens.Press(dialog, "Cancel"));
+				Screens.Click(session, "ToolsAuthorizationMenu");
+				Assert.True(Screens.Find<Button>(session, "InstallButton").Enabled);
+				Assert.False(Screens.Find<Button>(session, "AbortButton").Enabled);
 			}
 		}
 

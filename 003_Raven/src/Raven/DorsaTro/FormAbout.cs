@@ -63,10 +63,10 @@ namespace Raven.DorsaTro
 				if ( title != null )
 					FormAbout.application = title.Title;
 			}
-			attributes = assembly.GetCustomAttributes(typeof(AssemblyVersionAttribute),true);
+			attributes = assembly.GetCustomAttributes(typeof(AssemblyFileVersionAttribute),true);
 			if ( attributes.Length > 0 )
 			{
-				AssemblyVersionAttribute ver = attributes[0] as AssemblyVersionAttribute;
+				AssemblyFileVersionAttribute ver = attributes[0] as AssemblyFileVersionAttribute;
 				if ( ver != null )
 				{
 					FormAbout.version = ver.Version;

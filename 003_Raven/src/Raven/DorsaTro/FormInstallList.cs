@@ -265,6 +265,7 @@ namespace Raven.DorsaTro
 		    startInfo.FileName = MDIForm.AssemblyDirectory + "\\Help\\HelpInstallList.html";
 		    startInfo.WorkingDirectory = MDIForm.AssemblyDirectory + "\\Help";
 		    process.Start();
+		    process.Dispose();
         }
         #endregion
 

@@ -125,6 +125,8 @@ namespace Raven.DorsaTro
                 MruObject mru = null;
 
                 // loop until the end of the file is encountered
+                try
+                {
                 while ( reader.Read() )
                 {
                     // the start of a valid element?
@@ -221,7 +223,16 @@ namespace Raven.DorsaTro
                         }
                     }
                 }
-                reader.Close();
+                }
+                // A malformed or cut-short file keeps what was read before the fault, and the
+                // next close writes the file anew.
+                catch ( XmlException )
+                {
+                }
+                finally
+                {
+                    reader.Close();
+                }
             }
         }
 
@@ -528,6 +539,7 @@ namespace Raven.DorsaTro
 			pi.WorkingDirectory = AssemblyDirectory + "\\Help";
 			
 			pd.Start();
+			pd.Dispose();
 		}
 		//-----------------------------------------------------------------------
         private void MDIForm_Closing(object sender, System.ComponentModel.CancelEventArgs e)

@@ -440,7 +440,7 @@ namespace Raven.DorsaTro
 		private int previousProduct = -1;
       private bool timerStartP300Install = false;
       private int timerStartP300InstallCountdown = 1;
-      private bool AuthorizationDelayFlag = true;
+      private bool AuthorizationDelayFlag = false;
 
       private static int maxProgressValue = 1;
 
@@ -500,6 +500,8 @@ namespace Raven.DorsaTro
 				// use the magic xml reader
 				XmlTextReader reader = new XmlTextReader(fileName);
 				reader.XmlResolver = null;
+				try
+				{
 				while(reader.Read() == true)
 				{
 					if(reader.NodeType == XmlNodeType.Element)
@@ -547,7 +549,11 @@ namespace Raven.DorsaTro
 						}
 					}
 				}
-				reader.Close();
+				}
+				finally
+				{
+					reader.Close();
+				}
 				
 				SetProduct();
 				isModified = false;
@@ -1382,6 +1388,13 @@ namespace Raven.DorsaTro
 					else
 					{ 
 						// User hit cancel
+					}
+					
+					// Nothing was started for a cancel or another receiver type: leave the run state
+					if(!consoleThread.IsRunning)
+					{
+						StatusPanel.Text = "";
+						ToggleButtons(false);
 					}
 					
 					formAuthorization = null;

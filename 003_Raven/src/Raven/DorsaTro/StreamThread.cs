@@ -220,11 +220,13 @@ namespace Raven.DorsaTro
                 while (!doStop)
                 {
                     // At end of stream ReadLine returns null, and that null is passed to
-                    // subscribers like any other line until Stop is called.
+                    // subscribers once, as the end of the stream, and ends the worker.
                     string line = stream.ReadLine();
                     // An exception thrown by a subscriber leaves the loop and ends the worker, and
                     // the finally block still clears the reference.
                     messageEvent(line);
+                    if (line == null)
+                        break;
                     // Yields the rest of the time slice to other ready threads between lines.
                     Thread.Sleep(0);
                 }
@@ -232,8 +234,9 @@ namespace Raven.DorsaTro
             finally
             {
                 // Clearing the reference makes IsRunning false as soon as the worker leaves, so
-                // the setters and event accessors accept changes again.
-                thread = null;
+                // the setters and event accessors accept changes again. A worker that Start has
+                // already replaced leaves the new worker's reference alone.
+                Interlocked.CompareExchange(ref thread, null, Thread.CurrentThread);
             }
         }
     }
