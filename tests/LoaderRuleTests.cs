@@ -1,6 +1,9 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
+using System.Threading;
+using Raven.Com;
 using Raven.RPR410Loader;
 using Raven.RPR410Loader.Engine;
 using Xunit;
@@ -52,7 +55,9 @@ namespace Tests
 			Assert.Equal(new object[] { Command.Details, Command.Help }, new ArrayList(details.Keys).ToArray());
 			Assert.Equal(Command.Details, details[Command.Details]);
 
-			SortedList number = Parse(core, "-port", "two");
+			// A bad number ends the parse; nothing runs on a port of 0.
+			SortedList number = Parse(core, "-port", "two", "-version");
+			Assert.Equal(new object[] { Command.Details }, new ArrayList(number.Keys).ToArray());
 			Assert.Equal(Command.Port, number[Command.Details]);
 			Assert.Equal("The argument \"-port two\" does not contain a valid number.", errors[2]);
 
@@ -60,6 +65,28 @@ namespace Tests
 			Assert.Equal(Command.CodeFile, incomplete[Command.Details]);
 			Assert.True(incomplete.Contains(Command.SerialNumber));
 			Assert.Equal("The command line contained an incomplete \"-codefile\" command.", errors[3]);
+
+			// A command given twice is listed once.
+			Assert.Equal(new object[] { Command.Version }, new ArrayList(Parse(core, "-version", "-version").Keys).ToArray());
+		}
+
+		[Fact]
+		public void PortReadGivesWhatArrived()
+		{
+			using (Receiver receiver = new Receiver(3, 19200))
+			using (Port port = new Port())
+			{
+				Environment.SetEnvironmentVariable("SERIAL_PORT_DIR", receiver.PortFolder);
+				port.Number = 3;
+				port.Baud = Baud._19200;
+				port.Open();
+				port.Write("log versiona\r\n");
+				Assert.True(receiver.WaitFor("sent the version log", 5000));
+				Thread.Sleep(200);
+				string text = port.Read(4096);
+				Assert.StartsWith("#VERSIONA,COM3", text);
+				Assert.EndsWith("\r\n", text, StringComparison.Ordinal);
+			}
 		}
 
 		[Fact]

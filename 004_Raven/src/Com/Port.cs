@@ -149,7 +149,9 @@ namespace Raven.Com {
         if( handle == Win32.InvalidHandle ) {
           throw new ComPortException( "A valid port is not open." );
         }
-        Win32.ReadFile( handle, bytes, ( uint ) maxLength, out count, IntPtr.Zero );
+        if( !Win32.ReadFile( handle, bytes, ( uint ) maxLength, out count, IntPtr.Zero ) ) {
+          throw new ComPortException( String.Format( "Could not read from COM port, error#={0}.", Win32.GetLastError() ) );
+        }
       }
       return ( int ) count;
     }
@@ -161,10 +163,9 @@ namespace Raven.Com {
       byte[]        bytes   = new byte[ maxLength ];
       StringBuilder builder = new StringBuilder( maxLength );
 
-      if( Read( bytes, maxLength ) > 0 ) {
-        foreach( byte b in bytes ) {
-          builder.Append( ( char ) b );
-        }
+      int count = Read( bytes, maxLength );
+      for( int index = 0; index < count; ++index ) {
+        builder.Append( ( char ) bytes[ index ] );
       }
       return builder.ToString();
     }
@@ -179,7 +180,9 @@ namespace Raven.Com {
         if( handle == Win32.InvalidHandle ) {
           throw new ComPortException( "A valid port is not open." );
         }
-        Win32.WriteFile( handle, bytes, ( uint ) count, out writeCount, IntPtr.Zero );
+        if( !Win32.WriteFile( handle, bytes, ( uint ) count, out writeCount, IntPtr.Zero ) ) {
+          throw new ComPortException( String.Format( "Could not write to COM port, error#={0}.", Win32.GetLastError() ) );
+        }
       }
       return ( int ) writeCount;
     }

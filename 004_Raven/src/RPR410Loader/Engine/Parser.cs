@@ -86,11 +86,11 @@ namespace Raven.RPR410Loader.Engine{
             } else {
               if( command == Command.Searching ) {
                 core.Error( "The argument \"{0}\" does not contain a valid command.", item );
-                commandList.Add( Command.Help, null );    // Return a blanket Help command.
+                commandList[ Command.Help ] = null;    // Return a blanket Help command.
               } else {
                 core.Error( "The argument \"-{0} {1}\" does not contain a valid command.", command.ToString().ToLower(), obj );
-                commandList.Add( Command.Details, command );
-                commandList.Add( Command.Help,    null    );
+                commandList[ Command.Details ] = command;
+                commandList[ Command.Help ] = null;
               }
               return;
             }
@@ -101,7 +101,8 @@ namespace Raven.RPR410Loader.Engine{
               number = Int32.Parse( item );
             } catch {
               core.Error( "The argument \"-{0} {1}\" does not contain a valid number.", command.ToString().ToLower(), item );
-              commandList.Add( Command.Details, command );
+              commandList[ Command.Details ] = command;
+              return;
             }
             break;
 
@@ -124,7 +125,7 @@ namespace Raven.RPR410Loader.Engine{
           case Command.DownloadFile   :
           case Command.InstallList    :
           case Command.Save           :
-            commandList.Add( command, text );
+            commandList[ command ] = text;
             command = Command.Searching;
             needs   = Needs.Command;
             break;
@@ -142,7 +143,7 @@ namespace Raven.RPR410Loader.Engine{
             break;
 
           case Command.Details        :
-            commandList.Add( Command.Details, transition );
+            commandList[ Command.Details ] = transition;
             command = Command.Searching;
             needs   = Needs.Command;
             return;
@@ -161,7 +162,7 @@ namespace Raven.RPR410Loader.Engine{
               case Command.Help        :
               case Command.SerialNumber:
               case Command.Version     :
-                commandList.Add( transition, null );
+                commandList[ transition ] = null;
                 break;
 
               case Command.ConnectionBaud   :
@@ -205,7 +206,7 @@ namespace Raven.RPR410Loader.Engine{
 
       if( command != Command.Searching ) {
         core.Error( "The command line contained an incomplete \"-{0}\" command.", command.ToString().ToLower() );
-        commandList.Add( Command.Details, command );
+        commandList[ Command.Details ] = command;
       }
     }
 
