@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using SolreVan;
 using TortaDex;
@@ -48,8 +49,41 @@ namespace Tests
 				string binary = File.ReadAllText(Path.Combine(receiver.PortFolder, " PHOENIX snSN42 v4.95 COM30.log"));
 				Assert.Contains("$PSLIQ,CCT\r\n", binary);
 				Assert.Matches(@"SN42,OEMV3\*[0-9A-F]{2}\r\n", binary);
+
+				// Switched to binary while logging, the text so far is kept.
+				manager.BinaryMode = false;
+				manager.BeginLogging();
+				Screens.Pump(() => false, 1000);
+				manager.BinaryMode = true;
+				manager.StopLogging();
+				Assert.Contains("$PSLIQ,CCT\n", File.ReadAllText(Path.Combine(receiver.PortFolder, " PHOENIX snSN42 v4.95 COM31.log")));
 			}
 		}
+
+		[Fact]
+		public void AFailedReadIsReportedAndClosesThePort()
+		{
+			using (Form form = new Form())
+			{
+				IntPtr handle = form.Handle;
+				Exception failure = null;
+				using (Receiver receiver = new Receiver(3, 19200))
+				{
+					Environment.SetEnvironmentVariable("SERIAL_PORT_DIR", receiver.PortFolder);
+					TComPortDotNet port = new TComPortDotNet(3, 19200, form);
+					port.OnRxExceptionEvent += (sender, e) => failure = e;
+					port.Open();
+					// The device goes: its handle no longer reads.
+					close((int)Screens.Field<IntPtr>(port, "FHandle"));
+					Assert.True(Screens.Pump(() => failure != null, 3000));
+					Assert.Equal("Read error: COM3", failure.Message);
+					Assert.False(port.IsOpen);
+				}
+			}
+		}
+
+		[DllImport("libc")]
+		static extern int close(int fd);
 
 		[Fact]
 		public void PortAvailabilityAndSettings()

@@ -155,7 +155,11 @@ bool SetDefaultTimeouts = true;
 			
 			if (!Win32Com.ReadFile(FHandle,FInBuf,FInBufSize-1,out ReadResult,IntPtr.Zero)) {
 				Close();
-				throw new Exception("Read error: " + ToString());
+				// a throw would go back to the read timer, which drops it
+				if (OnRxExceptionEvent != null) {
+					OnRxExceptionEvent(this, new Exception("Read error: " + ToString()));
+				}
+				return;
 			}
 			        				
 			iData = new byte [ReadResult];
@@ -258,6 +262,10 @@ FName = (Port < 9) ? CommUtils.PortName(Port) : CommUtils.AltPortName(Port);
 				                              (uint) Win32Com.FileAttribute.FILE_ATTRIBUTE_NORMAL,
 				                              IntPtr.Zero);
 			
+				if (FHandle == new IntPtr(-1)) {
+					FHandle = IntPtr.Zero;
+					throw new CommPortException("Port: " + FCommSettings.port.ToString() + " not available");
+				}
 				
 				SetupCommState();
 				Thread.Sleep(50);
@@ -314,8 +322,8 @@ FName = (Port < 9) ? CommUtils.PortName(Port) : CommUtils.AltPortName(Port);
 				UInt32 ResultLength;
 				byte[] dataToSend = new byte [s.Length];
 				for (int i=0;i<s.Length;i++) dataToSend[i] = (byte) s[i];
-				Win32Com.WriteFile(FHandle, dataToSend, (UInt32)s.Length, out ResultLength,IntPtr.Zero);
-				if (OnTxLineEvent != null)  {
+				bool written = Win32Com.WriteFile(FHandle, dataToSend, (UInt32)s.Length, out ResultLength,IntPtr.Zero);
+				if (written && OnTxLineEvent != null)  {
 					try {
 						OnTxLineEvent(this,s.Trim());
 					} catch {

@@ -123,12 +123,13 @@ namespace SolreVan
 			// file already exists.  If so, we'll loop on trying to create a unique
 			// name.
 
-			// Strip the '.log' from the file.
+			// Strip the extension from the file.
 			int n = 0;
-			string f = LogFileName.Substring(0, LogFileName.Length - 4);
+			string ext = Path.GetExtension(LogFileName);
+			string f = LogFileName.Substring(0, LogFileName.Length - ext.Length);
 			while ((n < 10000) && (File.Exists(LogFileName)))
 			{
-				LogFileName = f + n.ToString() + ".log";
+				LogFileName = f + n.ToString() + ext;
 				n++;
 			}
 
@@ -281,6 +282,13 @@ namespace SolreVan
 			}
 			set 
 			{
+				// A log that is being written is closed with the writer of its mode and
+				// restarted with the writer of the new one.
+				bool restart = FLogging;
+				if (restart)
+				{
+					this.StopLogging();
+				}
 				FBinaryMode = value;
 
                 FCommPort.OnRxLineEvent -= new TOnRxLineDelegate(CommPort_OnRxTxLine);
@@ -293,6 +301,10 @@ namespace SolreVan
 				else
 				{
 					FCommPort.OnRxLineEvent += new TOnRxLineDelegate(CommPort_OnRxTxLine);
+				}
+				if (restart)
+				{
+					this.StartLogging();
 				}
 			}
 		}

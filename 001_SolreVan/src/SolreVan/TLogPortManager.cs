@@ -164,6 +164,7 @@ namespace SolreVan
 		{
 			// Wack the comm port event to redirect, and
 			// set up our in progress variables.
+			FCommPort.OnRxLineEvent -= new TOnRxLineDelegate(this.CommPort_OnRxLine);
 			FCommPort.OnRxLineEvent += new TOnRxLineDelegate(this.CommPort_OnRxLine);
 			FState = ProcessState.psQueryID;
 			FTimer.Enabled = true;
@@ -190,7 +191,7 @@ namespace SolreVan
         public void WelterexPassthruSuccess()
         {
             System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcessesByName("DorsaTro");
-            foreach (System.Diagnostics.Process p in processes)
+            if (processes.Length > 0)
             {
                 SendMessageUtils.SendMsgToProcess("DorsaTro", WindowsMessages.WM.P300B_PASSTHRUSUCCESS, false);
             }
@@ -550,9 +551,11 @@ namespace SolreVan
 			{
 				case AutoBaudEvent.abEventStart:
 					// Set up our response, in progress fields
+					FCommPort.OnRxLineEvent -= new TOnRxLineDelegate(this.CommPort_OnRxLine);
 					FCommPort.OnRxLineEvent += new TOnRxLineDelegate(this.CommPort_OnRxLine);
 					FState = ProcessState.psAutoBaud;
 					FBaudRateIndex = -1;
+					FRetry = 0;
 
 					// Now enable the timer
 					FTimer.Enabled = true;
@@ -614,9 +617,11 @@ namespace SolreVan
 			{
 				case WelterexPassthruEvent.npEventStart:
 					// Set up our response, in progress fields
+					FCommPort.OnRxLineEvent -= new TOnRxLineDelegate(this.CommPort_OnRxLine);
 					FCommPort.OnRxLineEvent += new TOnRxLineDelegate(this.CommPort_OnRxLine);
 					FState = ProcessState.psWelterexPassthru;
 					FBaudRateIndex = -1;
+					FRetry = 0;
 
 					// Now enable the timer
 					FTimer.Enabled = true;
@@ -624,6 +629,7 @@ namespace SolreVan
 					break;
 
 				case WelterexPassthruEvent.npEventCheckResponse:
+					FCommPort.OnRxLineEvent -= new TOnRxLineDelegate(this.CommPort_OnRxLine);
 					FCommPort.OnRxLineEvent += new TOnRxLineDelegate(this.CommPort_OnRxLine);
 					FState = ProcessState.psWelterexPassthru;
 					BaudRate = 9600;
@@ -756,7 +762,7 @@ namespace SolreVan
 							eventID = WindowsMessages.WM.P300B_DETECTED;
 						}
 
-						foreach( System.Diagnostics.Process process in processes )
+						if( processes.Length > 0 )
 						{
 							SendMessageUtils.SendMsgToProcess("DorsaTro", eventID, true);
 						}
@@ -773,7 +779,7 @@ namespace SolreVan
 
 						FState = ProcessState.psNone;
 						FTimer.Enabled = false;
-						foreach( System.Diagnostics.Process process in processes )
+						if( processes.Length > 0 )
 						{
 							SendMessageUtils.SendMsgToProcess("DorsaTro", WindowsMessages.WM.P300A_DETECTED, true);
 						}
@@ -842,7 +848,7 @@ namespace SolreVan
 							eventID = WindowsMessages.WM.P300B_DETECTED;
 						}
 
-						foreach( System.Diagnostics.Process process in processes2 )
+						if( processes2.Length > 0 )
 						{
 							SendMessageUtils.SendMsgToProcess("DorsaTro", eventID, false);
 						}
@@ -857,7 +863,7 @@ namespace SolreVan
 						(String.Compare(tokens[21], "\"410\"", true) == 0))
 					{
 						// This is a unit running prior to v4.90
-						foreach( System.Diagnostics.Process process in processes2 )
+						if( processes2.Length > 0 )
 						{
 							SendMessageUtils.SendMsgToProcess("DorsaTro", WindowsMessages.WM.P300A_DETECTED, false);
 						}
@@ -877,7 +883,7 @@ namespace SolreVan
 					else if ((tokens.Length < 24) && (tokens.Length > 11) &&
 						(String.Compare(tokens[11], "GPSCARD", true) == 0))
 					{
-						foreach( System.Diagnostics.Process process in processes3 )
+						if( processes3.Length > 0 )
 						{
 							SendMessageUtils.SendMsgToProcess("DorsaTro", WindowsMessages.WM.P300B_PASSTHRUSUCCESS, false);
 						}
