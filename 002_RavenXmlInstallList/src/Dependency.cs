@@ -74,7 +74,7 @@ namespace Raven.XmlInstallList {
       if (otherDependency == null)
         throw new InvalidOperationException(
           string.Format("The CompareTo function requires the proper object type, not {0}.",
-          typeof(object).FullName));
+          obj.GetType().FullName));
       else
       { // Both objects use the same type, so a comparison can be performed.
         int compareValue = enabled.CompareTo(otherDependency.Enabled);

@@ -98,7 +98,7 @@ namespace Raven.XmlInstallList {
       if (otherFile == null)
         throw new InvalidOperationException(
           string.Format("The CompareTo function requires the proper object type, not {0}.",
-          typeof(object).FullName));
+          obj.GetType().FullName));
       else
       { // Both objects use the same type, so a comparison can be performed.
         int compareValue = description.CompareTo(otherFile.Description);

@@ -119,7 +119,7 @@ namespace Raven.XmlInstallList {
       if (otherInstallList == null) // The obj value is incompatible.
         throw new InvalidOperationException(
           string.Format("The CompareTo function requires the proper object type, not {0}.",
-          typeof(object).FullName));
+          obj.GetType().FullName));
       else
       { // Both objects use the same type, so a comparison can be performed.
         IProduct[] otherProducts = otherInstallList.products;
@@ -165,12 +165,17 @@ namespace Raven.XmlInstallList {
         XmlTextReader reader = new XmlTextReader(fileName);
         reader.XmlResolver = null;
 
-        while (reader.Read() && !fileLoaded)
-          if (reader.NodeType == XmlNodeType.Element &&
-            reader.Name == "InstallList")
-            fileLoaded = Load(reader);
-
-        reader.Close();
+        try
+        {
+          while (reader.Read() && !fileLoaded)
+            if (reader.NodeType == XmlNodeType.Element &&
+              reader.Name == "InstallList")
+              fileLoaded = Load(reader);
+        }
+        finally
+        {
+          reader.Close();
+        }
       } // if
       else
         throw new ApplicationException(
@@ -187,6 +192,13 @@ namespace Raven.XmlInstallList {
         LoadState state = LoadState.InstallList;
         ArrayList productList = new ArrayList(0);
         Product loadedProduct = null;
+
+        // A list saved with no products is an empty element, with no closing tag.
+        if (reader.IsEmptyElement)
+        {
+          products = new Product[0];
+          return true;
+        }
 
         while (reader.Read())
         {
@@ -219,6 +231,7 @@ namespace Raven.XmlInstallList {
               switch (state)
               {
                 // Expecting </InstallList> eventually...
+                case LoadState.InstallList:
                 case LoadState.Product:
                   if (reader.Name == "InstallList") // Closing <InstallList>
                   {

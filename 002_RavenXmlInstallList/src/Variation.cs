@@ -96,7 +96,7 @@ namespace Raven.XmlInstallList {
       if (otherVariation == null)
         throw new InvalidOperationException(
           string.Format("The CompareTo function requires the proper object type, not {0}.",
-          typeof(object).FullName));
+          obj.GetType().FullName));
       else
       { // Both objects use the same type, so a comparison can be performed.
         int compareValue = enabled.CompareTo(otherVariation.Enabled);
@@ -229,6 +229,8 @@ namespace Raven.XmlInstallList {
                     state = LoadState.Dependency;
                     dependencyList.Add(loadedDependency);
                   } // if
+                  else // Failure restarting stream at this point.
+                    return false;
                 } // if
                 break;
             } // switch
