@@ -401,6 +401,8 @@ namespace TortaDex
 		}
 		public void Finished(bool Success)
 		{
+			// the command that ends here has no timeout left
+			FTimer.Enabled = false;
 			if(!Success && !FCancelOnError)
 			{
 				DoNextCommand();
@@ -483,7 +485,6 @@ namespace TortaDex
 				if(chsum != this.FLoader.ImageChecksum)
 				{
 					Console.WriteLine(items[1]+" != "+FLoader.ImageChecksum.ToString("X"));
-					FTimer.Enabled = false;
 					Finished(false);
 					return false;
 				}
@@ -491,7 +492,6 @@ namespace TortaDex
 			}catch(Exception e)
 			{
 				Console.WriteLine("VerifyCheckSumResult error: " + e.Message);
-				FTimer.Enabled = false;
 				Finished(false);
 				return false;
 			}
