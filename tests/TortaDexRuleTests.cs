@@ -92,10 +92,10 @@ namespace Tests
 		public void LoaderRetriesEachLineAndEndsWhenThePortFails()
 		{
 			// Twelve records and the end, each refused once: one retry a line, under the limit.
-			StringBuilder hex = new StringBuilder(":020000040012E8\n");
+			StringBuilder hex = new StringBuilder().AppendLine(TortaDexTests.Record(4, 0, 0, 0x12));
 			for (int address = 0x20; address < 0x50; address += 4)
-				hex.AppendFormat(":04{0:X4}0001000000{1:X2}\n", address, (byte)-(5 + (address >> 8) + (address & 0xff)));
-			hex.Append(":00000001FF\n");
+				hex.AppendLine(TortaDexTests.Record(0, address, 1, 0, 0, 0));
+			hex.AppendLine(TortaDexTests.Record(1, 0));
 			HashSet<string> refused = new HashSet<string>();
 			AnsweringPort port = new AnsweringPort { IsOpen = true, Answer = line => refused.Add(line) ? "[Error] bad record" : "[Ok]" };
 			TTortaDex loader = new TTortaDex(new MemoryStream(Encoding.ASCII.GetBytes(hex.ToString())), port);

@@ -17,7 +17,7 @@ namespace Tests
 			return Programs.Run(receiver.PortFolder, "TortaDex.exe", new[] { file }.Concat(arguments).ToArray());
 		}
 
-		static string Record(int type, int address, params byte[] data)
+		internal static string Record(int type, int address, params byte[] data)
 		{
 			byte[] record = new byte[] { (byte)data.Length, (byte)(address >> 8), (byte)address, (byte)type }.Concat(data).ToArray();
 			return ":" + BitConverter.ToString(record).Replace("-", "") + ((byte)-record.Sum(b => b)).ToString("X2");
