@@ -108,6 +108,8 @@ namespace Tests
 			thread.Stop();
 			Assert.True(ended.WaitOne(5000));
 			Assert.NotEqual(0, exitCode);
+			// The exit comes from a reader's thread, which ends just after it.
+			Assert.True(SpinWait.SpinUntil(() => !thread.StdOutThread.IsRunning && !thread.StdErrThread.IsRunning, 5000));
 
 			ended.Reset();
 			thread.Start(ConsoleThread.States.Autodetect);
