@@ -1,7 +1,4 @@
 using System;
-#if CLR20
-#endif
-
 
 namespace Raven.XmlInstallList
 {
