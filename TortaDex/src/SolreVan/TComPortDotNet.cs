@@ -376,7 +376,7 @@ FName = (Port < 9) ? CommUtils.PortName(Port) : CommUtils.AltPortName(Port);
 		public PortStatus Available() {
 			if (FHandle == IntPtr.Zero) 
 				return CommUtils.IsPortAvailable(FCommSettings.port);
-			else // port is open and is therefore is zzavailable 
+			else // port is open and is therefore is available 
 				return PortStatus.available;
 		}
 

@@ -56,11 +56,11 @@ namespace SolreVan
 			FLogFile       = new FileStream(this.LogFileName, FileMode.CreateNew);
 			if (BinaryMode)
 			{
-				FBinaryFileWriter = new BinaryWriter((Stream)FLogFile);
+				FBinaryFileWriter = new BinaryWriter(FLogFile);
 			}
 			else
 			{
-				FLogFileWriter = new StreamWriter((Stream)FLogFile);
+				FLogFileWriter = new StreamWriter(FLogFile);
 			}
 		}
 

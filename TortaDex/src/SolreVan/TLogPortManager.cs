@@ -15,19 +15,19 @@ namespace SolreVan
 		{
 			add 
 			{
-				TOnNotifyDelegate PQH;
+				TOnNotifyDelegate current;
 				do
 				{
-					PQH = FOnLogPortInfoChange;
-				} while (PQH != Interlocked.CompareExchange(ref this.FOnLogPortInfoChange, PQH + value, PQH));
+					current = FOnLogPortInfoChange;
+				} while (current != Interlocked.CompareExchange(ref this.FOnLogPortInfoChange, current + value, current));
 			}
 			remove 
 			{
-				TOnNotifyDelegate PQH;
+				TOnNotifyDelegate current;
 				do
 				{
-					PQH = FOnLogPortInfoChange;
-				} while (PQH != Interlocked.CompareExchange(ref this.FOnLogPortInfoChange, PQH - value, PQH));
+					current = FOnLogPortInfoChange;
+				} while (current != Interlocked.CompareExchange(ref this.FOnLogPortInfoChange, current - value, current));
 			}
 		}
 		#endregion
@@ -312,7 +312,7 @@ namespace SolreVan
 		{
 			get 
 			{
-				return (int)(((FCommPort.Settings as TCommSettings).stopBits) == TortaDex.StopBits.one ? 1 : 2);
+				return (FCommPort.Settings as TCommSettings).stopBits == TortaDex.StopBits.one ? 1 : 2;
 			}
 			set 
 			{

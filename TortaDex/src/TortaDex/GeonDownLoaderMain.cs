@@ -2,8 +2,6 @@ using System;
 using System.Windows.Forms;
 using SolreVan;
 
-using TortaDex;
-
 namespace TortaDex  {
 	public class GeonDownLoaderMain	{
 		private string[] FConsoleArgs;
@@ -23,8 +21,8 @@ namespace TortaDex  {
 		
 		public GeonDownLoaderMain(string[] args) {
 			String ScriptFile = "DownloadScript.txt";
-			int iPortNumber = 1;
-			int iBaudRate = 19200;
+			int iPortNumber = TCommSettings.DefaultPort;
+			int iBaudRate = TCommSettings.DefaultBaud;
 
 			FConsoleArgs = args;
 

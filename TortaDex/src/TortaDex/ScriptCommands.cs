@@ -67,12 +67,9 @@ namespace TortaDex {
 		}
 	  
 		public static string[] ParseCommand(string Command) {
-			string[] StringArray = null;
-			string StringToSplit = Command;
-			ArrayList resultList;
-			StringArray = StringToSplit.Split(' ',',');
+			string[] StringArray = Command.Split(' ',',');
 
-			resultList = new ArrayList(StringArray.Length);
+			ArrayList resultList = new ArrayList(StringArray.Length);
 			for (int i=0;i<StringArray.Length;i++) {
 				if (StringArray[i] != String.Empty) {
 					resultList.Add(StringArray[i]);

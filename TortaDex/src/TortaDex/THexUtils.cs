@@ -41,7 +41,7 @@ namespace TortaDex {
 		
 		private byte[] FImage;
 		
-		private uint FextLinearAddr;
+		private uint FExtLinearAddr;
 		private uint FApplicationBase;
 		private Int32 FImageEndIndex;
 		
@@ -108,12 +108,12 @@ namespace TortaDex {
 			if (status == HexStatus.HEX_OK) {
 				switch(RecordType)  {
 					case HexRecordType.HEX_EXT_LINEAR_ADDR_RECORD:
-						FextLinearAddr = AsciiHexU16(lineBuf.Substring(9,4));
+						FExtLinearAddr = AsciiHexU16(lineBuf.Substring(9,4));
 						break;
 					case HexRecordType.HEX_DATA_RECORD:
 						uint Address;
 						uint BufferOffset;
-						Address = ( (FextLinearAddr<<0x10) + Offset) & PHYSICAL_ADDRESS_MASK;
+						Address = ( (FExtLinearAddr<<0x10) + Offset) & PHYSICAL_ADDRESS_MASK;
 						if ( !(Address < FApplicationBase)) {
 							BufferOffset = Address - FApplicationBase;
 							if ( (BufferOffset + (uint)Length) > FImageEndIndex) {
@@ -147,7 +147,7 @@ namespace TortaDex {
 			}
 
 			if ( status != HexStatus.HEX_OK) iValue = 0;
-			return iValue++;
+			return iValue;
 		}
 
 
@@ -293,7 +293,7 @@ namespace TortaDex {
 		public uint OnesCompAdd(uint value1, uint value2) {
 			uint sum = value2;
 
-			if (value1 > (0xffffffff - sum))  {
+			if (value1 > (U32MAX - sum))  {
 				sum++;
 			}
 
@@ -318,7 +318,7 @@ namespace TortaDex {
 
 			while (index < FImageEndIndex) {
 				if (index < (FImageEndIndex - 3))  {
-					tempbyte4 = (uint) FImage[index++];
+					tempbyte4 = FImage[index++];
 					tempbyte3 = FImage[index++];
 					tempbyte3 <<= 8; 
 					tempbyte2 = FImage[index++]; 

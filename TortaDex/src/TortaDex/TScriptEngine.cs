@@ -29,12 +29,12 @@ namespace TortaDex
 		private ParamLessDelegate finishedEventSource;
 		private bool FSuccess = false;
 		private uint FAppBase = 0x120000;
-		private bool FexpectEcho = false;
+		private bool FExpectEcho = false;
 
 		public event ParamLessDelegate OnFinished
 		{
-			add {finishedEventSource = (ParamLessDelegate)Delegate.Combine(finishedEventSource, value);}
-			remove {finishedEventSource = (ParamLessDelegate)Delegate.Remove(finishedEventSource, value);}
+			add {finishedEventSource += value;}
+			remove {finishedEventSource -= value;}
 		}
 
 		/// <summary>
@@ -80,7 +80,7 @@ namespace TortaDex
 			FTimer.SynchronizingObject = FSyncForm;
 		}
 
-		public TScriptEngine(string ScriptFileName, int CommPortNumber) : this(ScriptFileName, CommPortNumber, 19200)
+		public TScriptEngine(string ScriptFileName, int CommPortNumber) : this(ScriptFileName, CommPortNumber, TCommSettings.DefaultBaud)
 		{
 		}
 		~TScriptEngine()
@@ -311,7 +311,7 @@ namespace TortaDex
 							{
 								FLoader = new TTortaDex(new FileStream(parsedCommand[1], FileMode.Open, FileAccess.Read), FCommPort, FAppBase);
 							}
-							FLoader.ExpectEcho = FexpectEcho;
+							FLoader.ExpectEcho = FExpectEcho;
 							if(parsedCommand.Length > 2)
 							{
 								if(String.Compare(parsedCommand[2], "NoCompression", true) == 0)
@@ -352,7 +352,7 @@ namespace TortaDex
 							FTimer.Enabled = true;
 							break;
 						case TCommandIds.scExpectEcho:
-							FexpectEcho = true;
+							FExpectEcho = true;
 							DoNextCommand();
 							break;
 						case TCommandIds.scCheckPorts:
@@ -470,7 +470,7 @@ namespace TortaDex
 			
 			try
 			{
-				string[] items= msg.Split((char) ' ');
+				string[] items= msg.Split(' ');
 				if(FLoader == null || items.Length < 2)
 				{
 					return false;

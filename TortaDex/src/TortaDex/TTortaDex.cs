@@ -76,7 +76,7 @@ namespace TortaDex
 			FTimer.Elapsed += new System.Timers.ElapsedEventHandler(FTimer_Elapsed);
 			System.Windows.Forms.Form f = new System.Windows.Forms.Form();
 			IntPtr Handle = f.Handle;
-			FTimer.SynchronizingObject = (System.ComponentModel.ISynchronizeInvoke) f;
+			FTimer.SynchronizingObject = f;
 			
 			FLinesSentQueue = new Queue(2);
 		}
