@@ -22,7 +22,7 @@ namespace Raven.Com {
 
 #region Static Methods :
 
-    public static bool HasComPortExcetion( Exception exception ) {
+    public static bool HasComPortException( Exception exception ) {
       while( exception != null ) {
         if( exception is ComPortException ) {
           return true;

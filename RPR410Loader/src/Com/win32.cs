@@ -135,7 +135,7 @@ namespace Raven.Com
 			public bool	EnableParity {set {this.PackedValues |= (value ? 1 : 0) << 1;}}
 			public bool	IsBinary { set {this.PackedValues |= (value ? 1 : 0);}}
 			public byte	RtsType {set {this.PackedValues |= (value & 3) << 12;}}
-			public bool UseDsrSentivity {set {this.PackedValues |= (value ? 1 : 0) << 6;}}
+			public bool UseDsrSensitivity {set {this.PackedValues |= (value ? 1 : 0) << 6;}}
 			public bool	UseXin {set {this.PackedValues |= (value ? 1 : 0) << 9;}}
 			public bool	UseXoff {set {this.PackedValues |= (value ? 1 : 0) << 7;}}
 			public bool	UseXout {set {this.PackedValues |= (value ? 1 : 0) << 8;}}

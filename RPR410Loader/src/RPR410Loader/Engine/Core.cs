@@ -59,7 +59,7 @@ namespace Raven.RPR410Loader.Engine
 			if ( SerialNumber.Length > 0 ) writer.WriteLine( "Serial Number:    {0}", SerialNumber );
 			if ( this.Authorization.Length > 0 ) writer.WriteLine( "Authorization:    {0}", this.Authorization );
 			foreach ( DictionaryEntry entry in versions ) {
-				writer.WriteLine( "Version:          {0}, {1}", (string)entry.Key, (string)entry.Value );
+				writer.WriteLine( "Version:          {0}, {1}", entry.Key, entry.Value );
 			}
 		}
 		/// <summary>Get a file version by the file key.</summary>

@@ -43,7 +43,7 @@ namespace Raven.RPR410Loader.Engine
 						if ( _FindBaud( false ) ) return true;
 					}
 					catch ( Exception e ) {
-						if ( ComPortException.HasComPortExcetion( e ) ) {
+						if ( ComPortException.HasComPortException( e ) ) {
 							core.Error( "The COM port \"{0}\" could not be opened.", port.Name );
 						}
 						else throw e;

@@ -36,21 +36,21 @@ namespace Raven.RPR410Loader.Engine {
         switch( ( Command ) commands.Key ) {
           case Command.Authorize  :
             if( !authorization.Authorize() ) {
-              errorState = 15;
+              errorState = ( int ) Command.Authorize;
               return false;
             }
             break;
 
           case Command.AutoBaud   :
             if( !detection.AutoBaud() ) {
-              errorState = 9;
+              errorState = ( int ) Command.AutoBaud;
               return false;
             }
             break;
 
           case Command.AutoDetect :
             if( !detection.AutoDetect() ) {
-              errorState = 10;
+              errorState = ( int ) Command.AutoDetect;
               return false;
             }
             break;
@@ -58,12 +58,12 @@ namespace Raven.RPR410Loader.Engine {
 
           case Command.CodeFile   :
             if( core.SerialNumber.Length == 0 && !detection.AutoSerialNumber() ) {
-              errorState = 13;
+              errorState = ( int ) Command.SerialNumber;
               return false;
             }
             core.CodeFile = ( string ) commands.Value;
             if( !authorization.LoadCodeFile() ) {
-              errorState = 11;
+              errorState = ( int ) Command.CodeFile;
               return false;
             }
             break;
@@ -76,7 +76,7 @@ namespace Raven.RPR410Loader.Engine {
           case Command.DownloadFile :
             core.DownloadFile = ( string ) commands.Value;
             if( !download.Download() ) {
-              errorState = 16;
+              errorState = ( int ) Command.DownloadFile;
               return false;
             }
             break;
@@ -91,7 +91,7 @@ namespace Raven.RPR410Loader.Engine {
             }
             core.InstallList = ( string ) commands.Value;
             if( !download.LoadInstallList() ) {
-              errorState = 17;
+              errorState = ( int ) Command.InstallList;
               return false;
             }
             SetCommandLine( core.Parameters );
@@ -109,7 +109,7 @@ namespace Raven.RPR410Loader.Engine {
                     if( ( CommandLine.Length == 0 ) || Run() ) {  // Hand inherited parameters.
                       core.DownloadFile = variations[ 0 ].Location;
                       if( !download.Download() ) {
-                        errorState = 17;
+                        errorState = ( int ) Command.InstallList;
                         return false;
                       }
                     } else {
@@ -126,28 +126,28 @@ namespace Raven.RPR410Loader.Engine {
         
           case Command.Load       :
             if( !persistence.LoadPortData( ( string ) commands.Value ) ) {
-              errorState = 12;
+              errorState = ( int ) Command.Load;
               return false;
             }
             break;
 
           case Command.Save       :
             if( !persistence.SavePortData( ( string ) commands.Value ) ) {
-              errorState = 18;
+              errorState = ( int ) Command.Save;
               return false;
             }
             break;
 
           case Command.SerialNumber :
             if( !detection.AutoSerialNumber() ) {
-              errorState = 13;
+              errorState = ( int ) Command.SerialNumber;
               return false;
             }
             break;
 
           case Command.Version      :
             if( !detection.FindFileVersions() ) {
-              errorState = 14;
+              errorState = ( int ) Command.Version;
               return false;
             }
             break;
@@ -242,24 +242,24 @@ namespace Raven.RPR410Loader.Engine {
         System.Text.RegularExpressions.RegexOptions.IgnoreCase );
       System.Text.RegularExpressions.Match match;
       System.Text.RegularExpressions.CaptureCollection captures;
-      string[] arguments2 = new string[ 0 ];
+      string[] commandLine = new string[ 0 ];
 
       if( ( arguments != null ) && ( arguments.Length > 0 ) ) {
         match = exp.Match( arguments );
         if( match.Success ) {
           captures = match.Groups[ "arg" ].Captures;
           if( captures != null ) {
-            arguments2 = new string[ captures.Count ];
+            commandLine = new string[ captures.Count ];
             int index = 0;
             foreach( System.Text.RegularExpressions.Capture cap in captures ) {
-              arguments2[ index ] = cap.Value ;
+              commandLine[ index ] = cap.Value ;
               ++index;
             }
           }
         }
       }
 
-      parser.CommandLine = arguments2;
+      parser.CommandLine = commandLine;
     }
 #endregion
 
