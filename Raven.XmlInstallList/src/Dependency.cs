@@ -44,7 +44,7 @@ namespace Raven.XmlInstallList {
 
     public Dependency(IDependency shallowCopy)
     {
-      enabled = ((IEnabled)shallowCopy).Enabled;
+      enabled = shallowCopy.Enabled;
       name = shallowCopy.Name;
       type = shallowCopy.Type;
       upgrade = shallowCopy.Upgrade;

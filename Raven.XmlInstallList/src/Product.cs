@@ -41,7 +41,7 @@ namespace Raven.XmlInstallList {
     public Product(IProduct deepCopy)
     {
       description = deepCopy.Description;
-      enabled = ((IEnabled)deepCopy).Enabled;
+      enabled = deepCopy.Enabled;
       name = deepCopy.Name;
       application = new Application(deepCopy.Application);
       files = deepCopy.CloneFiles(CloneLevel.Deep);

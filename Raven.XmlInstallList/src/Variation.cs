@@ -45,7 +45,7 @@ namespace Raven.XmlInstallList {
 
     public Variation(IVariation deepCopy)
     {
-      enabled = ((IEnabled)deepCopy).Enabled;
+      enabled = deepCopy.Enabled;
       location = deepCopy.Location;
       notes = deepCopy.Notes;
       parameters = deepCopy.Parameters;
