@@ -176,7 +176,7 @@ namespace Tests
 				// Mono's file dialog starts in the Desktop folder, and takes no file while it is missing.
 				Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
 				Screens.AnswerFileDialog(file);
-				string messages = Run(session, () => Screens.Click(session, "menuItem3"));
+				string messages = Run(session, () => Screens.Click(session, "ToolsDownloadMenu"));
 				Assert.Contains("The receiver took 11 bytes", messages);
 				Assert.Contains(Completed, messages);
 				Assert.Contains("loader took \"chosen.HEX\": 11 bytes", receiver.Log);

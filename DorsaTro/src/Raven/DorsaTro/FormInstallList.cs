@@ -168,9 +168,6 @@ namespace Raven.DorsaTro
 		/// </summary>
 		private void ToggleChecks()
 		{
-			TreeNode	node1;
-			TreeNode	node2;
-
 			lock (this)
 			{
                 if (SuspendToggleChecks)
@@ -190,14 +187,12 @@ namespace Raven.DorsaTro
 				// Each node is re-read from the model, not from its parent, so a change the model
 				// makes to related items is reflected here.
 				root.Checked = ((IEnabled)root.Tag).Enabled;
-				foreach (TreeNode node1_ in root.Nodes)
+				foreach (TreeNode fileNode in root.Nodes)
 				{
-					node1 = node1_;
-					node1.Checked = ((IEnabled)node1.Tag).Enabled;
-					foreach (TreeNode node2_ in node1.Nodes)
+					fileNode.Checked = ((IEnabled)fileNode.Tag).Enabled;
+					foreach (TreeNode versionNode in fileNode.Nodes)
 					{
-						node2 = node2_;
-						node2.Checked = ((IEnabled)node2.Tag).Enabled;
+						versionNode.Checked = ((IEnabled)versionNode.Tag).Enabled;
 					}
 				}
 			}
@@ -230,8 +225,7 @@ namespace Raven.DorsaTro
 
 		private void InstallTree_AfterSelect(object sender, System.Windows.Forms.TreeViewEventArgs e)
 		{
-			object	data;
-			data = e.Node.Tag;
+			object	data = e.Node.Tag;
 			// Only the Tag's type decides the text: a version shows its notes, and a file or
 			// product shows its description. Any other Tag clears the box.
 			if (data is IVariation)
@@ -281,8 +275,8 @@ namespace Raven.DorsaTro
         private System.Windows.Forms.RichTextBox NotesEdit;
 		private System.Windows.Forms.TreeView InstallTree;
 		private System.Windows.Forms.Button LocalHelpButton;
-		private System.Windows.Forms.MenuItem menuItem1;
-		private System.Windows.Forms.MenuItem menuItem2;
+		private System.Windows.Forms.MenuItem HelpMenu;
+		private System.Windows.Forms.MenuItem HelpInstallListMenu;
         private InstallList			installList;
         /// <summary>
         /// True while ToggleChecks is setting checkboxes from the model. During that time
@@ -304,8 +298,8 @@ namespace Raven.DorsaTro
             this.NotesEdit = new System.Windows.Forms.RichTextBox();
             this.InstallTree = new System.Windows.Forms.TreeView();
             this.LocalHelpButton = new System.Windows.Forms.Button();
-            this.menuItem1 = new System.Windows.Forms.MenuItem();
-            this.menuItem2 = new System.Windows.Forms.MenuItem();
+            this.HelpMenu = new System.Windows.Forms.MenuItem();
+            this.HelpInstallListMenu = new System.Windows.Forms.MenuItem();
             this.SuspendLayout();
             // 
             // OkButton
@@ -337,7 +331,7 @@ namespace Raven.DorsaTro
             // 
             this.MainMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
                                                                                       this.FileMenu,
-                                                                                      this.menuItem1});
+                                                                                      this.HelpMenu});
             // 
             // FileMenu
             // 
@@ -395,18 +389,18 @@ namespace Raven.DorsaTro
             this.LocalHelpButton.Text = "Help";
             this.LocalHelpButton.Click += new System.EventHandler(this.LocalHelpButton_Click);
             // 
-            // menuItem1
+            // HelpMenu
             // 
-            this.menuItem1.Index = 1;
-            this.menuItem1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-                                                                                      this.menuItem2});
-            this.menuItem1.Text = "&Help";
+            this.HelpMenu.Index = 1;
+            this.HelpMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+                                                                                      this.HelpInstallListMenu});
+            this.HelpMenu.Text = "&Help";
             // 
-            // menuItem2
+            // HelpInstallListMenu
             // 
-            this.menuItem2.Index = 0;
-            this.menuItem2.Text = "&Install List";
-            this.menuItem2.Click += new System.EventHandler(this.LocalHelpButton_Click);
+            this.HelpInstallListMenu.Index = 0;
+            this.HelpInstallListMenu.Text = "&Install List";
+            this.HelpInstallListMenu.Click += new System.EventHandler(this.LocalHelpButton_Click);
             // 
             // FormInstallList
             // 

@@ -47,7 +47,7 @@ namespace Raven.DorsaTro
       private System.Windows.Forms.Button DetectReceiverType;
       private System.Windows.Forms.Button btnUpdatePhoenixFirmware;
       private System.Windows.Forms.Timer ApplicationThreadExitTimer;
-      private System.Windows.Forms.MenuItem menuItem3;
+      private System.Windows.Forms.MenuItem ToolsDownloadMenu;
 		private System.ComponentModel.IContainer components;
 	
 		protected override void Dispose( bool disposing )
@@ -99,7 +99,7 @@ namespace Raven.DorsaTro
 			this.AuthorizationDelay = new System.Timers.Timer();
 			this.OpenFileDialog = new System.Windows.Forms.OpenFileDialog();
 			this.ApplicationThreadExitTimer = new System.Windows.Forms.Timer(this.components);
-			this.menuItem3 = new System.Windows.Forms.MenuItem();
+			this.ToolsDownloadMenu = new System.Windows.Forms.MenuItem();
 			((System.ComponentModel.ISupportInitialize)(this.ConnectionBaudPanel)).BeginInit();
 			((System.ComponentModel.ISupportInitialize)(this.DownloadBaudPanel)).BeginInit();
 			((System.ComponentModel.ISupportInitialize)(this.StatusPanel)).BeginInit();
@@ -216,7 +216,7 @@ namespace Raven.DorsaTro
 			// 
 			this.ToolsMenu.Index = 3;
 			this.ToolsMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																					  this.menuItem3,
+																					  this.ToolsDownloadMenu,
 																					  this.ToolsAuthorizationMenu});
 			this.ToolsMenu.MergeOrder = 3;
 			this.ToolsMenu.Text = "&Tools";
@@ -394,11 +394,11 @@ namespace Raven.DorsaTro
 			this.ApplicationThreadExitTimer.Interval = 3000;
 			this.ApplicationThreadExitTimer.Tick += new System.EventHandler(this.ApplicationThreadExitTimer_Tick);
 			// 
-			// menuItem3
+			// ToolsDownloadMenu
 			// 
-			this.menuItem3.Index = 0;
-			this.menuItem3.Text = "&Download...";
-			this.menuItem3.Click += new System.EventHandler(this.ToolsDownloadMenu_Click);
+			this.ToolsDownloadMenu.Index = 0;
+			this.ToolsDownloadMenu.Text = "&Download...";
+			this.ToolsDownloadMenu.Click += new System.EventHandler(this.ToolsDownloadMenu_Click);
 			// 
 			// MainForm
 			// 
@@ -469,7 +469,7 @@ namespace Raven.DorsaTro
 		{
 			MdiParent = mdiParent;
 			
-			Inititalize();
+			Initialize();
 			
 			installList.Load(MDIForm.ListName);
 			
@@ -484,7 +484,7 @@ namespace Raven.DorsaTro
 		{
 			MdiParent = mdiParent;
 			
-			Inititalize();
+			Initialize();
 			
 			Open(fileName);
 		}
@@ -759,7 +759,7 @@ namespace Raven.DorsaTro
 		}
 		#endregion Event Handlers
 
-		private void Inititalize()
+		private void Initialize()
 		{
 			// do windows gui stuff
 			InitializeComponent();
@@ -1270,13 +1270,13 @@ namespace Raven.DorsaTro
 				
 				if(product.Name == ProductCombo.Text)
 				{
-					((Raven.XmlInstallList.IEnabled)product).Enabled = true;
+					product.Enabled = true;
 					SetTitle(true);
 					OnMessage(product.Description);
 				}
 				else
 				{
-					((Raven.XmlInstallList.IEnabled)product).Enabled = false;
+					product.Enabled = false;
 				}
 			}
 		}
@@ -1545,11 +1545,6 @@ namespace Raven.DorsaTro
                {
                	  ToggleButtons(true);
 
-                  // Look up the Phoenix 300B Engine
-                  int productIndex;
-				  productIndex = ProductCombo.FindString("Phoenix 300B Engine");
-					  
-					  
 					int max = installList.GetProductCount();
 					for(int i = 0; i < max; i++)
 					{
@@ -1557,13 +1552,13 @@ namespace Raven.DorsaTro
 						
 						if(product.Name == ProductCombo.Text)
 						{
-							((Raven.XmlInstallList.IEnabled)product).Enabled = true;
+							product.Enabled = true;
 							SetTitle(true);
 							OnMessage(product.Description);
 						}
 						else
 						{
-							((Raven.XmlInstallList.IEnabled)product).Enabled = false;
+							product.Enabled = false;
 						}
 					}
 
