@@ -190,11 +190,7 @@ namespace SolreVan
         /// </summary>
         public void WelterexPassthruSuccess()
         {
-            System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcessesByName("DorsaTro");
-            if (processes.Length > 0)
-            {
-                SendMessageUtils.SendMsgToProcess("DorsaTro", WindowsMessages.WM.P300B_PASSTHRUSUCCESS, false);
-            }
+            SendMessageUtils.SendMsgToProcess("DorsaTro", WindowsMessages.WM.P300B_PASSTHRUSUCCESS, false);
         }
 
 		/// <summary>
@@ -705,7 +701,6 @@ namespace SolreVan
 			switch (FState)
 			{
 				case ProcessState.psQueryID:
-					System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcessesByName("DorsaTro");
 					if ((tokens.Length > 6) &&
 						((String.Compare(tokens[1], "EID", true) == 0) ||
 						 (String.Compare(tokens[1], "RID", true) == 0)))
@@ -762,10 +757,7 @@ namespace SolreVan
 							eventID = WindowsMessages.WM.P300B_DETECTED;
 						}
 
-						if( processes.Length > 0 )
-						{
-							SendMessageUtils.SendMsgToProcess("DorsaTro", eventID, true);
-						}
+						SendMessageUtils.SendMsgToProcess("DorsaTro", eventID, true);
 
 						NotifyOfChange();
 					}
@@ -779,10 +771,7 @@ namespace SolreVan
 
 						FState = ProcessState.psNone;
 						FTimer.Enabled = false;
-						if( processes.Length > 0 )
-						{
-							SendMessageUtils.SendMsgToProcess("DorsaTro", WindowsMessages.WM.P300A_DETECTED, true);
-						}
+						SendMessageUtils.SendMsgToProcess("DorsaTro", WindowsMessages.WM.P300A_DETECTED, true);
 
 						NotifyOfChange();
 					}
@@ -790,7 +779,6 @@ namespace SolreVan
 
 
 				case ProcessState.psAutoBaud:
-					System.Diagnostics.Process[] processes2 = System.Diagnostics.Process.GetProcessesByName("DorsaTro");
 					Console.WriteLine(msg);
 				if ((tokens.Length > 6) &&
 					((String.Compare(tokens[1], "EID", true) == 0) ||
@@ -848,10 +836,7 @@ namespace SolreVan
 							eventID = WindowsMessages.WM.P300B_DETECTED;
 						}
 
-						if( processes2.Length > 0 )
-						{
-							SendMessageUtils.SendMsgToProcess("DorsaTro", eventID, false);
-						}
+						SendMessageUtils.SendMsgToProcess("DorsaTro", eventID, false);
 
 						ProcessAutoBaudEvent(AutoBaudEvent.abEventPass);
 				}
@@ -863,17 +848,13 @@ namespace SolreVan
 						(String.Compare(tokens[21], "\"410\"", true) == 0))
 					{
 						// This is a unit running prior to v4.90
-						if( processes2.Length > 0 )
-						{
-							SendMessageUtils.SendMsgToProcess("DorsaTro", WindowsMessages.WM.P300A_DETECTED, false);
-						}
+						SendMessageUtils.SendMsgToProcess("DorsaTro", WindowsMessages.WM.P300A_DETECTED, false);
 
 						ProcessAutoBaudEvent(AutoBaudEvent.abEventPass);
 					}
 					break;
 
 				case ProcessState.psWelterexPassthru:
-					System.Diagnostics.Process[] processes3 = System.Diagnostics.Process.GetProcessesByName("DorsaTro");
 					Console.WriteLine(msg);
 					if ((tokens.Length > 0) &&
 						(String.Compare(tokens[0], "Baud rates changed to 9600.", true) == 0))
@@ -883,10 +864,7 @@ namespace SolreVan
 					else if ((tokens.Length < 24) && (tokens.Length > 11) &&
 						(String.Compare(tokens[11], "GPSCARD", true) == 0))
 					{
-						if( processes3.Length > 0 )
-						{
-							SendMessageUtils.SendMsgToProcess("DorsaTro", WindowsMessages.WM.P300B_PASSTHRUSUCCESS, false);
-						}
+						SendMessageUtils.SendMsgToProcess("DorsaTro", WindowsMessages.WM.P300B_PASSTHRUSUCCESS, false);
 
 						ProcessWelterexPassthruEvent(WelterexPassthruEvent.npEventPass);
 					}
