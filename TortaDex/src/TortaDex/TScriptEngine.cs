@@ -60,15 +60,14 @@ namespace TortaDex
 			IntPtr handle = FSyncForm.Handle;
 			FCommPort = new TComPortDotNet(CommPortNumber, BaudRate, FSyncForm);
 			FCommPort.OnRxLineEvent += new TOnRxLineDelegate(FCommPort_OnRxLineEvent);
-			FCommPort.Open();
-			if(!FCommPort.IsOpen)
-			{
-				FScriptFile.Close();
-				throw new Exception(String.Format("{0} is not available", FCommPort.ToString()));
-			}
-			FCommandQueue = new Queue();
 			try
 			{
+				FCommPort.Open();
+				if(!FCommPort.IsOpen)
+				{
+					throw new Exception(String.Format("{0} is not available", FCommPort.ToString()));
+				}
+				FCommandQueue = new Queue();
 				LoadQueue();
 			}finally
 			{
